@@ -1,0 +1,14 @@
+namespace DRAROLIO.Core.Payments
+{
+    public enum Providers
+    {
+        /// <summary>
+        /// Payment gateway that handled the transaction.
+        /// </summary>
+        P2P,
+        AligNet,
+        IVR,
+        ZONAPAGOS,
+        GreenPay
+    }
+}
