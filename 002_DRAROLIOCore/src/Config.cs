@@ -9,6 +9,8 @@ namespace DRAROLIO.Core
 	{
 		private static IConfiguration _configuration;
 
+		internal static IConfiguration Configuration => _configuration;
+
 		public static void SetConfigurationSettings(IConfiguration _config)
 		{
 			_configuration = _config;

@@ -33,7 +33,7 @@ namespace DRAROLIO.Core.Data
 
         #region constructors
 
-        public DataAccess(string connectionString, string database)
+        public DataAccess(string connectionString, string database = null)
         {
             // Normalises the connection string and overrides its Initial Catalog when a database
             // is given. A null database keeps the catalog already in the string. The resulting

@@ -319,7 +319,7 @@ namespace DRAROLIO.Core.Payments
             // The callback fires only when the status actually changed.
             if (transactionDetails.Status != TransactionStatus.Pendiente)
             {
-                repository.DeletePendingTransaction(paymentInfo.AplentId, paymentInfo.TransactionId);
+                repository.DeletePendingTransaction(paymentInfo.AplentId, paymentInfo.TransactionId, false);
                 if (old.Status != transactionDetails.Status)
                     FireCallback(paymentInfo, transactionDetails, repository);
             }

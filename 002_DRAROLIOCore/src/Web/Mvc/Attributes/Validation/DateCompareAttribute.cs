@@ -1,4 +1,3 @@
-using DRAROLIO.Core.Utils;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -115,7 +114,7 @@ namespace DRAROLIO.Core.Web.Mvc.Attributes.Validation
             // gives "dd/MM/yyyy"; a shorter format throws.
             if (!string.IsNullOrEmpty(format)) format = format.Substring(3, format.Length - 4);
 
-            string fieldPrefix = context.ViewData.TemplateInfo.HtmlFieldPrefix;
+            string fieldPrefix = context.Controller.ViewData.TemplateInfo.HtmlFieldPrefix;
             string fullName = PropertyToCompare;
 
             if (fieldPrefix.Contains("."))

@@ -1,4 +1,3 @@
-using DRAROLIO.Core.Utils;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Web.Mvc;

@@ -40,7 +40,7 @@ namespace DRAROLIO.Core.Web.Mvc.Attributes.Validation
         {
             var rrr = base.GetClientValidationRules(metadata, context).ToList();
 
-            string prefix = context.ViewData.TemplateInfo.HtmlFieldPrefix;
+            string prefix = context.Controller.ViewData.TemplateInfo.HtmlFieldPrefix;
             string propertyFullName = this.propiedadDecimales;
 
             if (prefix.Contains("."))

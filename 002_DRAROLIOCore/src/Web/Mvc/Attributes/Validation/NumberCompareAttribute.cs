@@ -66,7 +66,7 @@ namespace DRAROLIO.Core.Web.Mvc.Attributes.Validation
 
         public IEnumerable<ModelClientValidationRule> GetClientValidationRules(ModelMetadata metadata, ControllerContext context)
         {
-            string fieldPrefix = context.ViewData.TemplateInfo.HtmlFieldPrefix;
+            string fieldPrefix = context.Controller.ViewData.TemplateInfo.HtmlFieldPrefix;
             string fullName = PropertyToCompare;
 
             if (fieldPrefix.Contains("."))

@@ -1,4 +1,3 @@
-using DRAROLIO.Core.Utils;
 using RestSharp.Extensions;
 using System;
 using System.Collections.Generic;
@@ -204,7 +203,7 @@ namespace DRAROLIO.Core.Web.Mvc.Attributes.Validation
 
         public IEnumerable<ModelClientValidationRule> GetClientValidationRules(ModelMetadata metadata, ControllerContext context)
         {
-            string fieldPrefix = context.ViewData.TemplateInfo.HtmlFieldPrefix;
+            string fieldPrefix = context.Controller.ViewData.TemplateInfo.HtmlFieldPrefix;
             string timeToCompare = TimeToCompare;
             string currentDate = CurrentDate;
             string dateToCompare = DateToCompare;

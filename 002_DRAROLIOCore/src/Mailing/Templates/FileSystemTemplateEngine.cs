@@ -1,0 +1,1 @@
+namespace DRAROLIO.Core.Mailing.Templates { public class FileSystemTemplateEngine : DRAROLIO.Core.Mailing.Contracts.ITemplateEngine { public EmailContent Execute(string t) => null; public EmailContent FromText(string s, string t, string h) => null; } }
