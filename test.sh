@@ -20,6 +20,7 @@ missing=()
 command -v mono >/dev/null || missing+=(mono-complete)
 [ -e /usr/lib/libgdiplus.so ] || [ -e /usr/lib/libgdiplus.so.0 ] || missing+=(libgdiplus)
 command -v openssl >/dev/null || missing+=(openssl)
+command -v redis-server >/dev/null || missing+=(redis-server)
 if [ ${#missing[@]} -gt 0 ]; then
     apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null || exit 1
 fi
@@ -56,6 +57,18 @@ wait_port() { # host port name
     done
     echo "$3 did not start; its log:" >&2; tail -20 "$RUN/$3.log" >&2; exit 1
 }
+
+start redis redis-server --port 6379 --bind 127.0.0.1 --save "" --appendonly no
+wait_port 127.0.0.1 6379 redis
+
+AZURITE="$RUN/azurite/node_modules/.bin/azurite"
+[ -x "$AZURITE" ] || npm install --prefix "$RUN/azurite" --no-audit --no-fund --loglevel=error azurite@3.35.0 >/dev/null || exit 1
+start azurite "$AZURITE" --inMemoryPersistence --disableTelemetry --skipApiVersionCheck --loose \
+    --blobHost 127.0.0.1 --queueHost 127.0.0.1 --tableHost 127.0.0.1
+wait_port 127.0.0.1 10002 azurite
+
+PYTHONPATH="$ROOT/stubs/moto" start moto moto_server -H 127.0.0.1 -p 5000
+wait_port 127.0.0.1 5000 moto
 
 Kestrel__Certificates__Default__Path="$CERT.pfx" Kestrel__Certificates__Default__Password=localhost \
     start webapis dotnet stubs/WebApis/bin/Debug/net10.0/WebApis.dll --urls "http://127.0.0.1:5080;https://localhost:443"
