@@ -74,6 +74,9 @@ Kestrel__Certificates__Default__Path="$CERT.pfx" Kestrel__Certificates__Default_
     start webapis dotnet stubs/WebApis/bin/Debug/net10.0/WebApis.dll --urls "http://127.0.0.1:5080;https://localhost:443"
 wait_port 127.0.0.1 5080 webapis
 
+start sqlserver dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll tests/DRAROLIO.Core.Tests/Data/Sql 1433
+wait_port 127.0.0.1 1433 sqlserver
+
 # --- tests and example ------------------------------------------------------------------
 status=0
 dotnet test tests/DRAROLIO.Core.Tests/DRAROLIO.Core.Tests.csproj --no-build -nologo "$@" || status=1

@@ -16,6 +16,7 @@ namespace DRAROLIO.Core.Tests
         public static readonly Dictionary<string, string> Defaults = new Dictionary<string, string>
         {
             ["Logging.Level"] = "Debug",
+            ["ConnectionStrings:MasterDB"] = "Data Source=127.0.0.1,1433;Initial Catalog=MasterDB;User ID=sa;Password=sa",
         };
 
         /// <summary>
