@@ -16,6 +16,11 @@ namespace DRAROLIO.Core.Tests
         public static readonly Dictionary<string, string> Defaults = new Dictionary<string, string>
         {
             ["Logging.Level"] = "Debug",
+            ["ConnectionStrings:Redis"] = "127.0.0.1:6379,abortConnect=false",
+            ["ConnectionStrings:AzureStorage"] = "UseDevelopmentStorage=true",
+            ["S3.ServiceUrl"] = "http://127.0.0.1:5000",
+            ["S3.AccessKey"] = "testing",
+            ["S3.SecretAccessKey"] = "testing",
         };
 
         /// <summary>

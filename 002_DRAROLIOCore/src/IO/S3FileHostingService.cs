@@ -44,6 +44,8 @@ namespace DRAROLIO.Core.IO
                 UseHttp = true,
                 ConnectionLimit = 128
             };
+            var serviceUrl = Config.GetValue("S3", "ServiceUrl");
+            if (!string.IsNullOrEmpty(serviceUrl)) { amazonS3Config.ServiceURL = serviceUrl; amazonS3Config.ForcePathStyle = true; }
             client = new AmazonS3Client(Config.GetValue("S3", "AccessKey"), Config.GetValue("S3", "SecretAccessKey"), amazonS3Config);
 
             transferUtility = new TransferUtility(client, new TransferUtilityConfig{ConcurrentServiceRequests = 20});
@@ -403,24 +405,79 @@ namespace DRAROLIO.Core.IO
             return pathOnly.Replace("\\", "/") + "/" + fileRenamed + extension;
         }
 
+        /// <summary>
+        /// S3 has no folders: every object whose key starts with the folder's prefix is deleted,
+        /// those in subfolders included.
+        /// </summary>
         public void DeleteFolder(string folderPath)
         {
-            throw new NotImplementedException();
+            foreach (var key in ListKeys(folderPath, null))
+                Delete(key);
         }
 
-        public Task DeleteFolderAsync(string folderPath)
+        public async Task DeleteFolderAsync(string folderPath)
         {
-            throw new NotImplementedException();
+            foreach (var key in await ListKeysAsync(folderPath, null))
+                await DeleteAsync(key);
         }
 
         public bool ExistsFolder(string folderPath)
         {
-            throw new NotImplementedException();
+            // As in CopyFolder, a folder exists while some object lies under its prefix.
+            var response = client.ListObjectsV2(new ListObjectsV2Request
+            {
+                BucketName = bucket,
+                Prefix = SafePath(folderPath).TrimEnd('/') + "/",
+                MaxKeys = 1
+            });
+            return response.KeyCount > 0;
         }
 
+        /// <summary>
+        /// The keys of the files directly in the folder, not those in its subfolders.
+        /// </summary>
         public List<string> GetFilesFolder(string folderPath)
         {
-            throw new NotImplementedException();
+            return ListKeys(folderPath, "/");
+        }
+
+        private List<string> ListKeys(string folderPath, string delimiter)
+        {
+            var request = new ListObjectsV2Request
+            {
+                BucketName = bucket,
+                Prefix = SafePath(folderPath).TrimEnd('/') + "/",
+                Delimiter = delimiter
+            };
+            var keys = new List<string>();
+            ListObjectsV2Response response;
+            do
+            {
+                // A listing gives at most 1000 keys; the token asks for the next page.
+                response = client.ListObjectsV2(request);
+                keys.AddRange(response.S3Objects.Select(o => o.Key));
+                request.ContinuationToken = response.NextContinuationToken;
+            } while (response.IsTruncated);
+            return keys;
+        }
+
+        private async Task<List<string>> ListKeysAsync(string folderPath, string delimiter)
+        {
+            var request = new ListObjectsV2Request
+            {
+                BucketName = bucket,
+                Prefix = SafePath(folderPath).TrimEnd('/') + "/",
+                Delimiter = delimiter
+            };
+            var keys = new List<string>();
+            ListObjectsV2Response response;
+            do
+            {
+                response = await client.ListObjectsV2Async(request).ConfigureAwait(false);
+                keys.AddRange(response.S3Objects.Select(o => o.Key));
+                request.ContinuationToken = response.NextContinuationToken;
+            } while (response.IsTruncated);
+            return keys;
         }
 
         #endregion Private Members
