@@ -16,6 +16,25 @@ namespace DRAROLIO.Core.Tests
         public static readonly Dictionary<string, string> Defaults = new Dictionary<string, string>
         {
             ["Logging.Level"] = "Debug",
+            // Mail, OpenAI, holidays and SMS go to the stand-in web APIs (stubs/WebApis).
+            ["Mailing.ApiKey"] = "SG.tests.key",
+            ["Mailing.Host"] = "http://127.0.0.1:5080",
+            ["Mailing.TemplatesPath"] = "Data/Mail",
+            ["OpenAI.UrlBase"] = "http://127.0.0.1:5080/v1",
+            ["Holidays.UrlBase"] = "http://127.0.0.1:5080",
+            ["Inalambria.UrlApi"] = "http://127.0.0.1:5080",
+            ["Inalambria.UrlRest"] = "http://127.0.0.1:5080",
+            ["Inalambria.User"] = "drarolio",
+            ["Inalambria.Password"] = "clave",
+            ["Masivian.UrlApi"] = "http://127.0.0.1:5080",
+            ["Gamanet.UrlApi"] = "http://127.0.0.1:5080",
+            ["SMS.UrlAltiria"] = "http://127.0.0.1:5080",
+            ["SMS.DomainId"] = "drarolio",
+            ["SMS.Login"] = "drarolio",
+            ["SMS.Password"] = "clave",
+            ["SMS.UrlEliborn"] = "http://127.0.0.1:5080",
+            ["SMS.UserEliborn"] = "envios@example.com",
+            ["SMS.ApiKeyEliborn"] = "clave",
         };
 
         /// <summary>

@@ -28,12 +28,12 @@ namespace DRAROLIO.Core.Mailing
 
         public SendGridMailSender(string apiKey)
         {
-            this.client = new SendGridClient(apiKey);
+            this.client = new SendGridClient(apiKey, Config.GetValue("Mailing", "Host"));
         }
 
         public void SetCredentials(string apiKey)
         {
-            this.client = new SendGridClient(apiKey);
+            this.client = new SendGridClient(apiKey, Config.GetValue("Mailing", "Host"));
         }
 
         public async Task SendAsync(Email email)

@@ -72,7 +72,7 @@ namespace DRAROLIO.Core.SMS
     {
         private const string REGEX_TOKEN_DRAROLIO = "##.*?##";
 
-        string UrlClient = "https://www.altiria.net";
+        string UrlClient = Config.GetValue("SMS.UrlAltiria") ?? "https://www.altiria.net";
 
         string formatTokens = "@{0}";
 
@@ -291,7 +291,7 @@ namespace DRAROLIO.Core.SMS
             {
                 var messages = SerializeToString(body);
 
-                RestClient client = new RestClient("https://restaws.inalambria.com/");
+                RestClient client = new RestClient(Config.GetValue("Inalambria", "UrlRest") ?? "https://restaws.inalambria.com/");
                 string user = "INALAMBRIA_USER";
                 string password = "INALAMBRIA_PASSWORD";
                 string token = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(user + ":" + password));
@@ -345,7 +345,7 @@ namespace DRAROLIO.Core.SMS
         {
             try
             {
-                RestClient client = new RestClient("https://restaws.inalambria.com");
+                RestClient client = new RestClient(Config.GetValue("Inalambria", "UrlRest") ?? "https://restaws.inalambria.com");
                 string user = "INALAMBRIA_USER";
                 string password = "INALAMBRIA_PASSWORD";
                 string token = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(user + ":" + password));
@@ -393,6 +393,7 @@ namespace DRAROLIO.Core.SMS
 
         public async Task<ResultadoTransaccion> SendMasivian(List<SMSRecipient> recipients, string msg)
         {
+            string original = msg;
             MatchCollection matches = Regex.Matches(msg, SMSSender.REGEX_TOKEN_DRAROLIO);
             msg = Regex.Replace(msg, SMSSender.REGEX_TOKEN_DRAROLIO, match =>
             {
@@ -420,9 +421,10 @@ namespace DRAROLIO.Core.SMS
                 encoding = 2, /* codificacion utf8 */
                 destinations = finalJson
             };
-            // The built body and message are not used. An empty URL list is sent, so no message
-            // goes out and the result is null.
-            return await SendMasivian(new List<String>());
+            // Each recipient gets the text with its own token values through the URL template.
+            foreach (SMSRecipient recipient in recipients)
+                await SendMasivian(new List<string>() { recipient.Celular }, recipient.Tokens.Aggregate(original, (m, t) => m.Replace(t.Key, t.Value)));
+            return null;
         }
 
         /// <summary>
@@ -436,7 +438,7 @@ namespace DRAROLIO.Core.SMS
             List<String> listado = new List<String>();
             // {0} is the raw phone and {1} is the URL-encoded text. The phone is inserted
             // unencoded.
-            string template = "https://api.masiv.co/SmsHandlers/sendhandler.ashx?action=sendmessage&username=MASIVIAN_USER&password=MASIVIAN_PASSWORD&recipient={0}&messagedata={1}&longMessage=true&flash=false&premium=false";
+            string template = (Config.GetValue("Masivian", "UrlApi") ?? "https://api.masiv.co") + "/SmsHandlers/sendhandler.ashx?action=sendmessage&username=MASIVIAN_USER&password=MASIVIAN_PASSWORD&recipient={0}&messagedata={1}&longMessage=true&flash=false&premium=false";
             foreach (string item in phones)
             {
                 listado.Add(string.Format(template, item, HttpUtility.UrlEncode(msg)));
@@ -496,6 +498,15 @@ namespace DRAROLIO.Core.SMS
             {
                 string user = Config.GetValue("SMS.UserEliborn");
                 string APIKEY = Config.GetValue("SMS.ApiKeyEliborn");
+                HttpClient client = new HttpClient();
+                client.BaseAddress = new Uri(Config.GetValue("SMS.UrlEliborn") ?? "https://www.elibom.com");
+                client.Timeout = TimeSpan.FromSeconds(60);
+                // Elibom takes the account user and its API key as Basic credentials, and the
+                // numbers comma separated in a single "destination" field.
+                client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + APIKEY)));
+                HttpContent content = new StringContent(SerializeToString(new { destination = string.Join(",", phones), text = msg }), Encoding.UTF8, "application/json");
+                var response = client.PostAsync("/messages", content).Result;
+                response.EnsureSuccessStatusCode();
             }
             catch (Exception e)
             {
@@ -629,7 +640,7 @@ namespace DRAROLIO.Core.SMS
             foreach (var item in destinatarios)
             {
                 HttpClient client = new HttpClient();
-                client.BaseAddress = new Uri("https://api2.gamanet.pe/"); ;
+                client.BaseAddress = new Uri(Config.GetValue("Gamanet", "UrlApi") ?? "https://api2.gamanet.pe/"); ;
                 client.Timeout = TimeSpan.FromSeconds(160);
                 //{ "failure":"false","uniqueid":"HA6B130C6979316524","description":"Mensaje enviado","message":"success"}
                 string apikey = "GAMANET_API_KEY"; // Api KEY de conexion permanente

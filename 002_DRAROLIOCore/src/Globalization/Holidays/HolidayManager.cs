@@ -14,7 +14,7 @@ namespace DRAROLIO.Core.Globalization.Holidays
         /// </summary>
         public static async Task<List<Holiday>> GetHoliDaysByCountry(int year, string country)
         {
-            var apiClient = new RestClient("https://date.nager.at");
+            var apiClient = new RestClient(Config.GetValue("Holidays", "UrlBase") ?? "https://date.nager.at");
 
             var request = new RestRequest("api/v3/PublicHolidays/{year}/{codeCountry}", Method.GET);
             request.AddParameter("year", year, ParameterType.UrlSegment);
