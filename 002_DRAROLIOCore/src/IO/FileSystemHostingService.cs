@@ -172,9 +172,27 @@ namespace DRAROLIO.Core.IO
             await Task.FromResult(0);
         }
 
-        public Task CopyFolder(string folderPath, string destinationPath, bool isPublic = false, bool renameIfExists = false)
+        /// <summary>
+        /// Copies the folder's files and subfolders into destinationPath, creating it when missing.
+        /// Each file goes through Copy, so an existing destination file throws unless
+        /// renameIfExists is set.
+        /// </summary>
+        public async Task CopyFolder(string folderPath, string destinationPath, bool isPublic = false, bool renameIfExists = false)
         {
-            throw new NotImplementedException();
+            var p = ResolvePath(folderPath);
+            Directory.CreateDirectory(ResolvePath(destinationPath));
+
+            foreach (var directory in Directory.GetDirectories(p))
+            {
+                var name = Path.GetFileName(directory);
+                await CopyFolder($"{folderPath}/{name}", $"{destinationPath}/{name}", isPublic, renameIfExists);
+            }
+
+            foreach (var file in Directory.GetFiles(p))
+            {
+                var name = Path.GetFileName(file);
+                Copy($"{folderPath}/{name}", $"{destinationPath}/{name}", isPublic, renameIfExists);
+            }
         }
 
         public string GetSafeFileName(string filePath, bool unique, bool ignoreNameSafe = false)
@@ -206,24 +224,42 @@ namespace DRAROLIO.Core.IO
             return pathOnly.Replace("\\", "/") + "/" + fileRenamed + extension;
         }
 
+        /// <summary>
+        /// Deletes the folder with everything in it. Like Delete, a missing folder is not an
+        /// error.
+        /// </summary>
         public void DeleteFolder(string folderPath)
         {
-            throw new NotImplementedException();
+            var p = ResolvePath(folderPath);
+            if (Directory.Exists(p))
+                Directory.Delete(p, true);
         }
 
-        public Task DeleteFolderAsync(string folderPath)
+        public async Task DeleteFolderAsync(string folderPath)
         {
-            throw new NotImplementedException();
+            DeleteFolder(folderPath);
+            await Task.FromResult(0);
         }
 
         public bool ExistsFolder(string folderPath)
         {
-            throw new NotImplementedException();
+            var p = ResolvePath(folderPath);
+            return Directory.Exists(p);
         }
 
+        /// <summary>
+        /// The files directly in the folder, as paths relative to the root ("docs/a.pdf"), so
+        /// they can be passed back to GetFile or Delete. Subfolders are not listed.
+        /// </summary>
         public List<string> GetFilesFolder(string folderPath)
         {
-            throw new NotImplementedException();
+            var p = ResolvePath(folderPath);
+            var folder = (folderPath ?? string.Empty).TrimEnd('/', '\\');
+            var files = new List<string>();
+            foreach (var file in Directory.GetFiles(p))
+                files.Add($"{folder}/{Path.GetFileName(file)}");
+
+            return files;
         }
 
         #endregion IStorageService Members
