@@ -122,7 +122,8 @@ namespace DRAROLIO.Core
 				sb[0] = char.ToUpper(sb[0]);
 			}
 
-			return sb.ToString();
+			// The word helpers end in a space and the joiners add another, so runs of spaces are folded.
+			return System.Text.RegularExpressions.Regex.Replace(sb.ToString(), " {2,}", " ");
 		}
 
 		public static string CurrencyToWords(decimal number)
@@ -241,7 +242,8 @@ namespace DRAROLIO.Core
 				sb[0] = char.ToUpper(sb[0]);
 			}
 
-			return sb.ToString();
+			// The word helpers end in a space and the joiners add another, so runs of spaces are folded.
+			return System.Text.RegularExpressions.Regex.Replace(sb.ToString(), " {2,}", " ");
 		}
 
 		#region Enteros a Palabras
@@ -256,7 +258,7 @@ namespace DRAROLIO.Core
 			if (n == 0)
 				return "";
 			if (n <= 29)
-				return new string[] { "uno", "dos", "tres", "cuatro", "cinco", "seis", "siete", "ocho", "nueve", "diez", "once", "doce", "trece", "catorce", "quince", "dieciséis", "diecisiete", "dieciocho", "diecinueve", "veinte", "veintiuno", "veintidós", "veintitrés", "veinticuatro", "veinticinco", "veintiséis", "veintisiete", "ventiocho", "veintinueve" }[(int)n - 1] + " ";
+				return new string[] { "uno", "dos", "tres", "cuatro", "cinco", "seis", "siete", "ocho", "nueve", "diez", "once", "doce", "trece", "catorce", "quince", "dieciséis", "diecisiete", "dieciocho", "diecinueve", "veinte", "veintiuno", "veintidós", "veintitrés", "veinticuatro", "veinticinco", "veintiséis", "veintisiete", "veintiocho", "veintinueve" }[(int)n - 1] + " ";
 			// The exact tens must be checked before the compound rule below. Otherwise 30 would
 			// come out as "treinta y ", because ToWordsEs(0) is "".
 			if (n == 30)
