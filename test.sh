@@ -77,4 +77,5 @@ wait_port 127.0.0.1 5080 webapis
 # --- tests and example ------------------------------------------------------------------
 status=0
 dotnet test tests/DRAROLIO.Core.Tests/DRAROLIO.Core.Tests.csproj --no-build -nologo "$@" || status=1
+mono examples/ListToExcel/bin/Debug/net48/ListToExcel.exe "$RUN/example" || status=1
 exit $status
