@@ -70,6 +70,10 @@ wait_port 127.0.0.1 10002 azurite
 PYTHONPATH="$ROOT/stubs/moto" start moto moto_server -H 127.0.0.1 -p 5000
 wait_port 127.0.0.1 5000 moto
 
+# The stand-in gateways' own credentials: PlaceToPay login -> secret (and the IVR pair that the code
+# carries), AligNet commerce -> signature key, GreenPay merchant -> secret.
+export PlaceToPay__Secrets__colegio_p2p=p2p-secreto PlaceToPay__IvrLogin='<IVR_LOGIN_PLACEHOLDER>' \
+    PlaceToPay__IvrTranKey='<IVR_TRANKEY_PLACEHOLDER>' AligNet__Commerces__8765=firma-comercio GreenPay__Merchants__comercio_cr=gp-secreto
 Kestrel__Certificates__Default__Path="$CERT.pfx" Kestrel__Certificates__Default__Password=localhost \
     start webapis dotnet stubs/WebApis/bin/Debug/net10.0/WebApis.dll --urls "http://127.0.0.1:5080;https://localhost:443"
 wait_port 127.0.0.1 5080 webapis

@@ -13,6 +13,9 @@ var app = builder.Build();
 app.MapGet("/_received/{service}", (string service) => Received.Of(service));
 app.MapDelete("/_received/{service}", (string service) => { Received.Clear(service); return Results.NoContent(); });
 
+PlaceToPayApi.Map(app);
+GreenPayApi.Map(app);
+AligNetApi.Map(app);
 app.Run();
 
 /// <summary>What each stand-in service accepted, in order, by service name.</summary>

@@ -16,6 +16,7 @@ namespace DRAROLIO.Core.Tests
         public static readonly Dictionary<string, string> Defaults = new Dictionary<string, string>
         {
             ["Logging.Level"] = "Debug",
+            ["ConnectionStrings:Redis"] = "127.0.0.1:6379",
         };
 
         /// <summary>

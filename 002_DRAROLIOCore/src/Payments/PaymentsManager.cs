@@ -354,7 +354,7 @@ namespace DRAROLIO.Core.Payments
                 internalReference = requestId.ToString()
             };
             request.AddJsonBody(body);
-            var urlPruebas = "https://secure.placetopay.com/rest/";
+            var urlPruebas = Config.GetValue("PagosIVR", "UrlServicio").IsNullOrEmptyThen("https://secure.placetopay.com/rest/");
             var clientIVR = new RestClient(urlPruebas);
             var response = clientIVR.Execute<RedirectInformationIVR>(request);
             CheckForError(response);
