@@ -17,6 +17,9 @@ MailApi.Map(app);
 OpenAIApi.Map(app);
 HolidaysApi.Map(app);
 SmsApi.Map(app);
+PlaceToPayApi.Map(app);
+GreenPayApi.Map(app);
+AligNetApi.Map(app);
 app.Run();
 
 /// <summary>What each stand-in service accepted, in order, by service name.</summary>
