@@ -70,6 +70,7 @@ wait_port 127.0.0.1 10002 azurite
 PYTHONPATH="$ROOT/stubs/moto" start moto moto_server -H 127.0.0.1 -p 5000
 wait_port 127.0.0.1 5000 moto
 
+AzureAd__ClientId=media-app AzureAd__ClientSecret=media-app-secret \
 Kestrel__Certificates__Default__Path="$CERT.pfx" Kestrel__Certificates__Default__Password=localhost \
     start webapis dotnet stubs/WebApis/bin/Debug/net10.0/WebApis.dll --urls "http://127.0.0.1:5080;https://localhost:443"
 wait_port 127.0.0.1 5080 webapis

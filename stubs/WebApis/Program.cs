@@ -13,6 +13,7 @@ var app = builder.Build();
 app.MapGet("/_received/{service}", (string service) => Received.Of(service));
 app.MapDelete("/_received/{service}", (string service) => { Received.Clear(service); return Results.NoContent(); });
 
+AzureAdApi.Map(app);
 app.Run();
 
 /// <summary>What each stand-in service accepted, in order, by service name.</summary>

@@ -16,6 +16,18 @@ namespace DRAROLIO.Core.Tests
         public static readonly Dictionary<string, string> Defaults = new Dictionary<string, string>
         {
             ["Logging.Level"] = "Debug",
+            ["ConnectionStrings:AzureStorage"] = "UseDevelopmentStorage=true",
+            // Media Services: the stand-in client, signed in at the stand-in token endpoint on
+            // https://localhost, whose known app test.sh gives it. Tenant "adfs" makes the authority
+            // https://localhost/adfs, which ADAL takes for AD FS and so asks no instance discovery.
+            ["Azure.AuthenticationEndpoint"] = "https://localhost/",
+            ["Azure.TenantId"] = "adfs",
+            ["Azure.ClientId"] = "media-app",
+            ["Azure.ClientSecret"] = "media-app-secret",
+            ["Azure.Subscription"] = "00000000-0000-0000-0000-000000000001",
+            ["Azure.MediaServicesResourceGroup"] = "media",
+            ["Azure.MediaServicesAccountName"] = "drarolio",
+            ["Azure.MediaServicesCDN"] = "cdn.localhost",
         };
 
         /// <summary>

@@ -165,7 +165,14 @@ namespace DRAROLIO.Core.Azure
 
             // Authenticates as the app with a client secret against the public Azure cloud,
             // fetching a new token on every client creation.
-            return await ApplicationTokenProvider.LoginSilentAsync(TenantId, clientCredential, ActiveDirectoryServiceSettings.Azure);
+            var settings = ActiveDirectoryServiceSettings.Azure;
+            // Azure.AuthenticationEndpoint, when set, names another authority, which can't be
+            // validated against the public cloud's list.
+            string endpoint = Config.GetValue("Azure", "AuthenticationEndpoint");
+            if (!string.IsNullOrEmpty(endpoint))
+                settings = new ActiveDirectoryServiceSettings { AuthenticationEndpoint = new Uri(endpoint), TokenAudience = settings.TokenAudience, ValidateAuthority = false };
+
+            return await ApplicationTokenProvider.LoginSilentAsync(TenantId, clientCredential, settings);
         }
 
         async Task<IAzureMediaServicesClient> CreateMediaServicesClientAsync()
