@@ -74,6 +74,7 @@ wait_port 127.0.0.1 5000 moto
 # carries), AligNet commerce -> signature key, GreenPay merchant -> secret.
 export PlaceToPay__Secrets__colegio_p2p=p2p-secreto PlaceToPay__IvrLogin='<IVR_LOGIN_PLACEHOLDER>' \
     PlaceToPay__IvrTranKey='<IVR_TRANKEY_PLACEHOLDER>' AligNet__Commerces__8765=firma-comercio GreenPay__Merchants__comercio_cr=gp-secreto
+AzureAd__ClientId=media-app AzureAd__ClientSecret=media-app-secret \
 Kestrel__Certificates__Default__Path="$CERT.pfx" Kestrel__Certificates__Default__Password=localhost \
     start webapis dotnet stubs/WebApis/bin/Debug/net10.0/WebApis.dll --urls "http://127.0.0.1:5080;https://localhost:443"
 wait_port 127.0.0.1 5080 webapis

@@ -20,6 +20,7 @@ SmsApi.Map(app);
 PlaceToPayApi.Map(app);
 GreenPayApi.Map(app);
 AligNetApi.Map(app);
+AzureAdApi.Map(app);
 app.Run();
 
 /// <summary>What each stand-in service accepted, in order, by service name.</summary>

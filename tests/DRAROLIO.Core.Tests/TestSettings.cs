@@ -40,6 +40,17 @@ namespace DRAROLIO.Core.Tests
             ["SMS.UrlEliborn"] = "http://127.0.0.1:5080",
             ["SMS.UserEliborn"] = "envios@example.com",
             ["SMS.ApiKeyEliborn"] = "clave",
+            // Media Services: the stand-in client, signed in at the stand-in token endpoint on
+            // https://localhost, whose known app test.sh gives it. Tenant "adfs" makes the authority
+            // https://localhost/adfs, which ADAL takes for AD FS and so asks no instance discovery.
+            ["Azure.AuthenticationEndpoint"] = "https://localhost/",
+            ["Azure.TenantId"] = "adfs",
+            ["Azure.ClientId"] = "media-app",
+            ["Azure.ClientSecret"] = "media-app-secret",
+            ["Azure.Subscription"] = "00000000-0000-0000-0000-000000000001",
+            ["Azure.MediaServicesResourceGroup"] = "media",
+            ["Azure.MediaServicesAccountName"] = "drarolio",
+            ["Azure.MediaServicesCDN"] = "cdn.localhost",
         };
 
         /// <summary>
