@@ -51,20 +51,20 @@ namespace DRAROLIO.Control
             this.Title = attribute.Title + " v" + assemblyInfo.Version.ToString();            
         }
 
-        private void InitializeJobs()
+        private async Task InitializeJobs()
         {
             lblCargando.Content = "Configurando sincronización...";
             ISchedulerFactory factory = new StdSchedulerFactory();
-            var scheduler = factory.GetScheduler();
+            var scheduler = await factory.GetScheduler();
             // No trigger sets a start time, so both jobs fire as soon as they are scheduled and
             // then repeat forever: logs every minute, sync every 10 minutes.
-            scheduler.Start();
+            await scheduler.Start();
             IJobDetail sendLogsjob = JobBuilder.Create<SendLogsJob>().WithIdentity("SendLogsJob").Build();
             IJobDetail jobSync = JobBuilder.Create<SynchronizationJob>().WithIdentity("SynchronizationJob").Build();
             ITrigger minuteTrigger = TriggerBuilder.Create().WithIdentity("MinuteTrigger").WithSimpleSchedule(s => s.WithIntervalInMinutes(1).RepeatForever()).Build();
             ITrigger syncTrigger = TriggerBuilder.Create().WithIdentity("SyncTrigger").WithSimpleSchedule(s => s.WithIntervalInMinutes(10).RepeatForever()).Build();
-            scheduler.ScheduleJob(sendLogsjob, minuteTrigger);
-            scheduler.ScheduleJob(jobSync, syncTrigger);
+            await scheduler.ScheduleJob(sendLogsjob, minuteTrigger);
+            await scheduler.ScheduleJob(jobSync, syncTrigger);
         }
 
         private async Task InitDatabase()
@@ -105,7 +105,7 @@ namespace DRAROLIO.Control
             // colour and logo from App.Institucion.
             App.Institucion = await App.Servicio.ObtenerInformacionInstitucion(aplentId);
             // Jobs start only after RestHandler and Servicio are assigned.
-            InitializeJobs();
+            await InitializeJobs();
             App.PushForm(new LoginWindow());
         }
         private async void Window_ContentRendered(object sender, EventArgs e)

@@ -1,10 +1,9 @@
 using DRAROLIO.Control.Models;
-using DRAROLIO.Control.Models.Dtos;
 using DRAROLIO.Control.Models.Personalizaciones;
 using DRAROLIO.Control.Services;
 using DRAROLIO.Control.Utils;
 using DRAROLIO.Control.Utils.Configuration;
-using DRAROLIO.Core.Extensions;
+using DRAROLIO.Core;
 using SQLite.Net.Async;
 using System;
 using System.Collections.Generic;

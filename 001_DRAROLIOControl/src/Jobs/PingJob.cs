@@ -7,8 +7,9 @@ namespace DRAROLIO.Control.Jobs
         /// <summary>
         /// The body is empty, so each scheduled run has no effect.
         /// </summary>
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
+            return System.Threading.Tasks.Task.CompletedTask;
         }
     }
 }

@@ -6,7 +6,7 @@ namespace DRAROLIO.Control.Jobs
 {
     public class SendLogsJob : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -16,6 +16,7 @@ namespace DRAROLIO.Control.Jobs
                     Core.AsyncHelpers.RunSync(() => ServicioSincronizacion.SyncLogs());
             }
             catch { }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
     }
 }

@@ -4,13 +4,12 @@ using NLog;
 using DRAROLIO.Control.Services;
 using DRAROLIO.Control.Models;
 using DRAROLIO.Control.Models.Personalizaciones;
-using DRAROLIO.Control.Models.Dtos;
 
 namespace DRAROLIO.Control.Jobs
 {
     public class SynchronizationJob : IJob
     {
-        public void Execute(IJobExecutionContext context)
+        public System.Threading.Tasks.Task Execute(IJobExecutionContext context)
         {
             try
             {
@@ -20,6 +19,7 @@ namespace DRAROLIO.Control.Jobs
                     Core.AsyncHelpers.RunSync(() => ServicioSincronizacion.Sync());
             }
             catch { }
+            return System.Threading.Tasks.Task.CompletedTask;
         }
     }
 }

@@ -1,9 +1,5 @@
-using SQLite;
-using DRAROLIO.Control.Dialogs;
-using DRAROLIO.Control.Dialogs.Generic;
 using DRAROLIO.Control.Models;
 using DRAROLIO.Control.Models.Personalizaciones;
-using DRAROLIO.Control.Ui;
 using DRAROLIO.Core.Barcode;
 using DRAROLIO.Control.Utils;
 using DRAROLIO.Control.Utils.UI;
@@ -296,7 +292,7 @@ namespace DRAROLIO.Control.Services
         /// TempIngresoServicio queue and the per-service last-access table. An empty list writes
         /// nothing and returns only FechaRegistro.
         /// </summary>
-        public async Task<RegistroAcceso> RegistrarAccesoServicios(string codigoPersona, int? idInvitado, List<ServiciosInstitucionalesPersonasMiverio> servicios, bool estado)
+        public async Task<RegistroAcceso> RegistrarAccesoServicios(string codigoPersona, int? idInvitado, List<ServiciosInstitucionalesPersonasMiverio> servicios, bool estado = true)
         {
             DateTime fechaActual = DateTime.Now;
             RegistroAcceso resultado = new RegistroAcceso();

@@ -1,4 +1,3 @@
-using DRAROLIO.Control.Models.Conversiones;
 using SQLite.Net.Attributes;
 using System;
 
