@@ -152,8 +152,8 @@ namespace DRAROLIO.Control.Controls
                                                                         btnRetry.Content = "Volver a intentar";
                                                                         btnRetry.IsEnabled = true;
                                                                     });
-                             // Only a reachable server hides the view and raises OK, on a
-                             // thread-pool thread rather than the UI thread. Otherwise the view
+                             // Only a reachable server hides the view and raises OK, on the UI
+                             // thread, since its handler goes on with the start. Otherwise the view
                              // stays up for another retry.
                              if (connChecker.CanConnectToServer)
                              {
@@ -162,7 +162,7 @@ namespace DRAROLIO.Control.Controls
                                                             this.Visibility = Visibility.Hidden;
                                                         });
                                  if (OK != null)
-                                     OK(this, EventArgs.Empty);
+                                     this.Dispatcher.Invoke(() => OK(this, EventArgs.Empty));
                              }
                          });
             }

@@ -35,7 +35,7 @@ namespace DRAROLIO.Control.Utils.Communication
             {
                 var request = WebRequest.CreateHttp(url);
                 request.Method = "HEAD";
-                request.Timeout = 10000;
+                request.Timeout = 5000;
                 using (request.GetResponse()) { }
                 CanConnectToServer = true;
             }
