@@ -66,7 +66,7 @@ namespace DRAROLIO.Core.Tests
 
             Assert.Matches($"^{Gateways.Url}greenpay/form/[0-9a-f]{{32}}$", url);
             Assert.True(repo.IsPending(payment.TransactionId));
-            var order = Gateways.Received("greenpay").Last(r => (string)r["orderReference"] == payment.TransactionId.ToString());
+            var order = WebApisReceived.Of("greenpay").Last(r => (string)r["orderReference"] == payment.TransactionId.ToString());
             Assert.Equal("T-CRC-01", (string)order["terminal"]);
             Assert.Equal($"http://127.0.0.1/pagos/greenpay/{payment.AplentId}/{payment.TransactionId}", (string)order["callback"]);
         }

@@ -141,8 +141,5 @@ namespace DRAROLIO.Core.Tests
         /// <summary>The payer's browser posting a payment form.</summary>
         public static HttpResponseMessage PostForm(string url, Dictionary<string, string> fields) =>
             http.PostAsync(url, new FormUrlEncodedContent(fields)).Result;
-
-        /// <summary>What a stand-in service accepted, in order.</summary>
-        public static JArray Received(string service) => JArray.Parse(http.GetStringAsync(Url + "_received/" + service).Result);
     }
 }

@@ -46,7 +46,7 @@ namespace DRAROLIO.Core.Tests
         static void Unlock(PaymentInfo payment) => RedisCacheManager.Invalidate($"P2P_{payment.AplentId}_{payment.TransactionId}");
 
         static string SentPaymentMethod(PaymentInfo payment) =>
-            (string)Gateways.Received("placetopay").Last(r => (string)r["payment"]["reference"] == payment.TransactionId.ToString())["paymentMethod"];
+            (string)WebApisReceived.Of("placetopay").Last(r => (string)r["payment"]["reference"] == payment.TransactionId.ToString())["paymentMethod"];
 
         [Fact]
         public void InitPayment_RefusesAnInvalidPaymentBeforeStoringIt()

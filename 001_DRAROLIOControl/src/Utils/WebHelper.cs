@@ -20,7 +20,7 @@ namespace DRAROLIO.Control.Utils
 
         public static DateTime? GetLastModifiedNo(string url, CancellationToken ct)
         {
-            return GetLastModified(url, ct).GetAwaiter().GetResult();
+            return Core.AsyncHelpers.RunSync(() => GetLastModified(url, ct));
         }
     }
 }

@@ -36,7 +36,7 @@ namespace DRAROLIO.Control.Utils.UI
 
         public static byte[] GetEncryptedImageFromURLAsyncNo(string url, CancellationToken ct)
         {
-            return GetEncryptedImageFromURLAsync(url, ct).GetAwaiter().GetResult();
+            return Core.AsyncHelpers.RunSync(() => GetEncryptedImageFromURLAsync(url, ct));
         }
 
         public static Task<System.Drawing.Image> GetEncryptedImage(string path)
