@@ -67,7 +67,7 @@ start azurite "$AZURITE" --inMemoryPersistence --disableTelemetry --skipApiVersi
     --blobHost 127.0.0.1 --queueHost 127.0.0.1 --tableHost 127.0.0.1
 wait_port 127.0.0.1 10002 azurite
 
-PYTHONPATH="$ROOT/stubs/moto" start moto moto_server -H 127.0.0.1 -p 5000
+PYTHONPATH="$ROOT/stubs/moto" start moto moto_server -H 127.0.0.1 -p 5000 -s -c "$CERT.crt" -k "$CERT.key"
 wait_port 127.0.0.1 5000 moto
 
 # The stand-in gateways' own credentials: PlaceToPay login -> secret (and the IVR pair that the code

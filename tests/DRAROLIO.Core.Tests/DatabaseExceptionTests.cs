@@ -29,9 +29,9 @@ namespace DRAROLIO.Core.Tests
         {
             // The key's own text would come from the master database: here nothing answers.
             TestSettings.Apply(new Dictionary<string, string> { ["ConnectionStrings:MasterDB"] = "Data Source=127.0.0.1,9;Connect Timeout=2" });
-            var e = new DatabaseException(547, "The DELETE statement conflicted with the REFERENCE constraint \"FK_Orders_Customers\".");
+            var e = new DatabaseException(547, "The DELETE statement conflicted with the REFERENCE constraint \"FK_usuario_sede\".");
 
-            Assert.Equal("FK_Orders_Customers", e.ForeignKey);
+            Assert.Equal("FK_usuario_sede", e.ForeignKey);
             Assert.Equal("No se puede eliminar el registro porque hay otros elementos que dependen de él", e.FriendlyMessage);
             Assert.False(e.MsgForeignEncontrado);
             Assert.False(e.IsInternal);

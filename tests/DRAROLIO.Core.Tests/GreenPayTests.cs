@@ -50,6 +50,7 @@ namespace DRAROLIO.Core.Tests
                 NewPayment(new GreenPayPaymentsManager(repo, aplentId, "", currency), total, currency)).Message);
 
             Refused("EUR", 25000m, "moneda no es valido");
+            Refused("US", 25000m, "moneda no es valido");
             Refused("USD", 50m, "configuración para la moneda");
             Refused("CRC", 0.5m, "mínimo 1");
             Assert.Equal(0, repo.Count);

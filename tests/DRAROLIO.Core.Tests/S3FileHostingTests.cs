@@ -30,8 +30,6 @@ namespace DRAROLIO.Core.Tests
 
         private static Stream Text(string text) => new MemoryStream(Encoding.UTF8.GetBytes(text));
 
-        private static string Http(string url) => "http://" + url.Substring("https://".Length);
-
         private string Read(string path)
         {
             using (var reader = new StreamReader(service.GetFile(path))) return reader.ReadToEnd();
@@ -131,9 +129,7 @@ namespace DRAROLIO.Core.Tests
             Assert.Contains("Signature", signed);
             using (var web = new WebClient())
             {
-                // The SDK signs https links (GetPreSignedUrlRequest.Protocol); moto speaks http here
-                // and the scheme is not part of the signature.
-                Assert.Equal("secret", web.DownloadString(Http(signed)));
+                Assert.Equal("secret", web.DownloadString(signed));
             }
             // A download is signed even for a public object, and asks for the cleaned name.
             var attachment = Uri.UnescapeDataString(service.GetUrl($"{folder}/open.txt", attachment: true, replaceFilename: "Informe año.txt"));

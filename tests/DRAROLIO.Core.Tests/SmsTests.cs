@@ -72,8 +72,10 @@ namespace DRAROLIO.Core.Tests
         {
             await sender.SendMasivian(new List<string> { "573001110003" }, "Aviso & pago");
             await sender.SendMasivian(Recipients(), "Hola ##Nombre##, debe ##Valor##");
+            await sender.SendMasivian(Recipients()[0], "Adiós ##Nombre##");
 
-            Assert.Equal(new[] { ("573001110003", "Aviso & pago") }.Concat(EachWithOwnTokens), Sent("masivian"));
+            Assert.Equal(new[] { ("573001110003", "Aviso & pago") }.Concat(EachWithOwnTokens).Append(("573001110001", "Adiós Ana")), Sent("masivian"));
+            Assert.Empty(Sent("inalambria"));
         }
 
         [Fact]

@@ -18,7 +18,7 @@ namespace DRAROLIO.Core.Tests
             ["Logging.Level"] = "Debug",
             ["ConnectionStrings:Redis"] = "127.0.0.1:6379,abortConnect=false",
             ["ConnectionStrings:AzureStorage"] = "UseDevelopmentStorage=true",
-            ["S3.ServiceUrl"] = "http://127.0.0.1:5000",
+            ["S3.ServiceUrl"] = "https://localhost:5000",
             ["S3.AccessKey"] = "testing",
             ["S3.SecretAccessKey"] = "testing",
             // Mail, OpenAI, holidays and SMS go to the stand-in web APIs (stubs/WebApis).

@@ -56,7 +56,7 @@ namespace DRAROLIO.Core.Data
         private void GetMessageForeignKey(string msg)
         {
             // Takes the first token that starts with "FK_" in the server message.
-            string sPattern = @"FK_.[^/s]\w+";
+            string sPattern = @"FK_.[^\s]\w+";
             var matches = System.Text.RegularExpressions.Regex.Matches(msg, sPattern);
             if (matches.Count > 0)
             {

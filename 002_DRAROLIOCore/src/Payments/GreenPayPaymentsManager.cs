@@ -219,7 +219,7 @@ namespace DRAROLIO.Core.Payments
                 throw new UserException("Debe de especificar un correo electrónico para realizar la transacción.");
             if (!paymentInfo.PayerEmail.ValidateEmail())
                 throw new UserException($"El correo registrado \"{paymentInfo.PayerEmail}\" es incorrecto, por favor verifique e inténtelo nuevamente.");
-            if (!Regex.IsMatch("(CRC|USD|GTQ)", paymentInfo.Currency, RegexOptions.IgnoreCase))
+            if (!Regex.IsMatch(paymentInfo.Currency, "(CRC|USD|GTQ)", RegexOptions.IgnoreCase))
                 throw new UserException("El tipo de moneda no es valido para el proceso.");
             // Terminal is chosen in the constructor from the constructor's currency, not from
             // paymentInfo.Currency, so both must agree.

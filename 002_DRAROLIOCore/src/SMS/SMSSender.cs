@@ -374,9 +374,7 @@ namespace DRAROLIO.Core.SMS
 
         public async Task<ResultadoTransaccion> SendMasivian(SMSRecipient recipient, string msg)
         {
-            // This calls the Inalambria Send, not a Masivian method, so a single recipient is
-            // routed to Inalambria.
-            return await Send(new List<SMSRecipient>()
+            return await SendMasivian(new List<SMSRecipient>()
             {
                 recipient
             }, msg);
