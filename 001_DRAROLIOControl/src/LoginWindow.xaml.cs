@@ -102,18 +102,10 @@ namespace DRAROLIO.Control
                             App.TipoDRAROLIO = (TipoQ10Control?)settings.TipoQ10Control;
                             // The configuration view is needed when personalization 159 exists and
                             // either no mode is stored or Servicios mode has no selected service.
-                            // Only its callback sets checkSync.
-                            if(App.Institucion.Personalizaciones.ContainsKey(Constants.Z_PERSONALIZACION_SERVICIOS_INSTITUCIONALES)
-                                && (!App.TipoDRAROLIO.HasValue || (App.TipoDRAROLIO == TipoQ10Control.Servicios && App.ServiciosSeleccionados.Count == 0))) 
-                            {
-                                panelLogin.Visibility = Visibility.Hidden;                                
-                                configView.setCallback((bool update) =>
-                                {
-                                    checkSync = true;
-                                });
-                                configView.Show();                                
-                            }
-                            else
+                            // Then checkSync stays false and the view is shown below, once the
+                            // permission is checked.
+                            if(!(App.Institucion.Personalizaciones.ContainsKey(Constants.Z_PERSONALIZACION_SERVICIOS_INSTITUCIONALES)
+                                && (!App.TipoDRAROLIO.HasValue || (App.TipoDRAROLIO == TipoQ10Control.Servicios && App.ServiciosSeleccionados.Count == 0)))) 
                             {
                                 // Without that personalization, the mode defaults to Acceso and is
                                 // saved. Id > 0 tells an existing row from the new one created
@@ -134,8 +126,6 @@ namespace DRAROLIO.Control
                             await App.db.DeleteAllAsync<Permisos>();
                             var permisos = await servicio.PermisosUsuario();
                             await App.db.InsertAllAsync(permisos);
-                            // When checkSync is false here, MainWindow opens without the last-sync
-                            // check.
                             if (await AuthorizationHelper.HasPermission("IngresoQ10Control", "Q10Control", "Comunidad"))
                             {
                                 if (checkSync)
@@ -143,7 +133,13 @@ namespace DRAROLIO.Control
                                     await CheckSync();
                                 }
                                 else
-                                    App.PushForm(new MainWindow());
+                                {
+                                    // The configuration is answered before MainWindow opens: its
+                                    // callback goes on with the sync check.
+                                    panelLogin.Visibility = Visibility.Hidden;
+                                    configView.setCallback(async (bool update) => await CheckSync());
+                                    configView.Show();
+                                }
                             }
                             else
                             {

@@ -117,7 +117,8 @@ namespace DRAROLIO.Control
             infoPanel.Identificacion = persona.per_numero_identificacion;
             infoPanel.CodigoPersona = persona.per_codigoP;
             infoPanel.idInvitado = persona.inv_consecutivoP;
-            infoPanel.ServicioActivo = persona.ServicioActivo;
+            // Active in a service: a row synced for the services selected on this station.
+            infoPanel.ServicioActivo = await App.db.Table<Models.Personalizaciones.ServiciosInstitucionalesPersonasMiverio>().Where(m => ((persona.per_codigoP != null && m.per_codigoP == persona.per_codigoP) || (persona.inv_consecutivoP != null && m.inv_consecutivoP == persona.inv_consecutivoP)) && m.estado).FirstOrDefaultAsync() != null;
             infoPanel.Imagen = persona.Photo;
             infoPanel.Show();
             await infoPanel.QueryModeInfo(true);

@@ -816,7 +816,8 @@ namespace DRAROLIO.Control.Services
                     lock (_lock)
                     {
                         // The lock serializes these read-modify-write steps across the parallel
-                        // workers. `.Result` blocks the worker thread until the row is read.
+                        // workers. `.Result` and `.Wait()` block the worker thread until the row is
+                        // read and written.
                         var progress = App.db.Table<PhotosProgressSync>().Where(m => m.id == idSync).FirstOrDefaultAsync().Result;
                         if (progress.CantidadActual < indice)
                         {
@@ -825,7 +826,7 @@ namespace DRAROLIO.Control.Services
                             {
                                 progress.Completado = true;
                             }
-                            App.db.UpdateAsync(progress);
+                            App.db.UpdateAsync(progress).Wait();
                         }
                     }
                 }
