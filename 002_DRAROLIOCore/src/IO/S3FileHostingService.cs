@@ -441,14 +441,19 @@ namespace DRAROLIO.Core.IO
             return ListKeys(folderPath, "/");
         }
 
-        private List<string> ListKeys(string folderPath, string delimiter)
+        private ListObjectsV2Request ListRequest(string folderPath, string delimiter)
         {
-            var request = new ListObjectsV2Request
+            return new ListObjectsV2Request
             {
                 BucketName = bucket,
                 Prefix = SafePath(folderPath).TrimEnd('/') + "/",
                 Delimiter = delimiter
             };
+        }
+
+        private List<string> ListKeys(string folderPath, string delimiter)
+        {
+            var request = ListRequest(folderPath, delimiter);
             var keys = new List<string>();
             ListObjectsV2Response response;
             do
@@ -463,12 +468,7 @@ namespace DRAROLIO.Core.IO
 
         private async Task<List<string>> ListKeysAsync(string folderPath, string delimiter)
         {
-            var request = new ListObjectsV2Request
-            {
-                BucketName = bucket,
-                Prefix = SafePath(folderPath).TrimEnd('/') + "/",
-                Delimiter = delimiter
-            };
+            var request = ListRequest(folderPath, delimiter);
             var keys = new List<string>();
             ListObjectsV2Response response;
             do
