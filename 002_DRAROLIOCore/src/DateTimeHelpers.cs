@@ -149,9 +149,9 @@ namespace DRAROLIO.Core
 			}
 			catch (Exception)
 			{
-				// On any exception the input date is dropped. The current local clock time, marked
-				// Unspecified, is then converted as if it were UTC.
-				date = DateTime.SpecifyKind(DateTime.Now, DateTimeKind.Unspecified);
+				// A date whose kind refuses the conversion, such as Local, is marked Unspecified
+				// and converted again as if it were UTC.
+				date = DateTime.SpecifyKind(date, DateTimeKind.Unspecified);
 
 				return date.ToTimeZoneFromUTC(zonaHoraria);
 			}

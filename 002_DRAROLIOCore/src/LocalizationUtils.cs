@@ -295,8 +295,8 @@ namespace DRAROLIO.Core
 			if (n <= 1999999999)
 				return " mil millones " + ToWordsEs(n % 1000000000);
 			if (n <= 999999999999L && n % 1000000000 < 1000000)
-				return ToWordsEs(n / 1000000000) + " mil millones " + ToWordsEs(n % 1000000000);
-			return ToWordsEs(n / 1000000000) + " mil " + ToWordsEs(n % 1000000000);
+				return ToWordsEs(decimal.Truncate(n / 1000000000)) + " mil millones " + ToWordsEs(n % 1000000000);
+			return ToWordsEs(decimal.Truncate(n / 1000000000)) + " mil " + ToWordsEs(n % 1000000000);
 		}
 
 		private static string ToWordsEn(decimal n)

@@ -52,7 +52,7 @@ namespace DRAROLIO.Core
             {
                 var display_attr = prop.GetCustomAttribute<System.ComponentModel.DataAnnotations.DisplayAttribute>();
                 if (display_attr != null)
-                    field_display = display_attr.Name;
+                    field_display = display_attr.GetName() ?? prop.Name;
             }
             return field_display;
         }
@@ -89,9 +89,9 @@ namespace DRAROLIO.Core
             {
                 var row = table.NewRow();
 
-                // Properties are read from the runtime type, so a subclass property not on T would
-                // have no matching column and the assignment would throw.
-                foreach (PropertyInfo prop in obj.GetType().GetProperties())
+                // Only T's properties are read, the columns made above, so a subclass's extra
+                // properties are left out.
+                foreach (PropertyInfo prop in properties)
                 {
                     // A null property value must become DBNull for the row to accept it; confirm
                     // this before relying on nulls.

@@ -10,8 +10,10 @@ namespace DotNetDBF
 
         public DBFField(string name, NativeDbType type, int length, int decimals)
         {
-            // A descriptor holds at most 10 characters of the name.
-            Name = name.Length > 10 ? name.Substring(0, 10) : name;
+            // A descriptor holds at most 10 characters of the name; a longer one is refused.
+            if (name.Length > 10)
+                throw new System.ArgumentException("The field name " + name + " is longer than 10 characters");
+            Name = name;
             DataType = type;
             FieldLength = length;
             DecimalCount = decimals;

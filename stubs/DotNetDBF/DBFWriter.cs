@@ -19,6 +19,10 @@ namespace DotNetDBF
         {
             if (Fields == null || values.Length != Fields.Length)
                 throw new ArgumentException("The record does not match the fields");
+            // A text field takes a string only.
+            for (int i = 0; i < values.Length; i++)
+                if (Fields[i].DataType == NativeDbType.Char && values[i] != null && !(values[i] is string))
+                    throw new ArgumentException("The value of " + Fields[i].Name + " is not a string");
             _records.Add(values);
         }
 

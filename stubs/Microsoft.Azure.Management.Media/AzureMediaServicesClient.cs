@@ -14,7 +14,7 @@ using Microsoft.Rest;
 
 namespace Microsoft.Azure.Management.Media
 {
-    public interface IAzureMediaServicesClient
+    public interface IAzureMediaServicesClient : IDisposable
     {
         int? LongRunningOperationRetryTimeout { get; set; }
         TransformsOperations Transforms { get; }
@@ -47,6 +47,11 @@ namespace Microsoft.Azure.Management.Media
         public JobsOperations Jobs { get; }
         public StreamingLocatorsOperations StreamingLocators { get; }
         public StreamingEndpointsOperations StreamingEndpoints { get; }
+
+        /// <summary>Holds no connection of its own, so there is nothing to release.</summary>
+        public void Dispose()
+        {
+        }
 
         /// <summary>
         /// Has the credentials sign the request for a resource of the account, as the real client

@@ -171,6 +171,13 @@ namespace Microsoft.Azure.Management.Media
 
         internal StreamingLocatorsOperations(AzureMediaServicesClient client) => this.client = client;
 
+        /// <summary>Returns null when the locator does not exist.</summary>
+        public async Task<StreamingLocator> GetAsync(string resourceGroupName, string accountName, string streamingLocatorName)
+        {
+            var account = await client.SignAsync(HttpMethod.Get, resourceGroupName, accountName, "streamingLocators/" + streamingLocatorName).ConfigureAwait(false);
+            lock (account) return account.Locators.TryGetValue(streamingLocatorName, out var locator) ? locator : null;
+        }
+
         /// <summary>Fails with Conflict for a locator name that exists.</summary>
         public async Task<StreamingLocator> CreateAsync(string resourceGroupName, string accountName, string streamingLocatorName, StreamingLocator parameters)
         {

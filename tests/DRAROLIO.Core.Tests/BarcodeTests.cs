@@ -41,6 +41,10 @@ namespace DRAROLIO.Core.Tests
             Assert.Equal("123456789012", BarcodeGenerator.Decrypt(encrypted));
             // A reader that drops the leading 0 of the code gives 11 digits.
             Assert.Equal("123456789012", BarcodeGenerator.Decrypt(encrypted.Substring(1)));
+            // Shorter references keep their length both ways.
+            Assert.Equal("0351913", BarcodeGenerator.Encrypt("1234567"));
+            Assert.Equal("1234567", BarcodeGenerator.Decrypt("0351913"));
+            Assert.Equal("12345678", BarcodeGenerator.Decrypt(BarcodeGenerator.Encrypt("12345678")));
         }
 
         [Fact]

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
+using System.Data;
 using System.Globalization;
+using System.Linq;
 using System.Threading;
 using DRAROLIO.Core.Barcode;
 using DRAROLIO.Core.Cache;
@@ -22,6 +24,13 @@ namespace DRAROLIO.Core.Tests
             public int Age { get; set; }
 
             public string Code { get; set; }
+        }
+
+        [Serializable]
+        public class Student : Person
+        {
+            [Display(Order = 1)]
+            public string Grade { get; set; }
         }
 
         [Fact]
@@ -47,6 +56,14 @@ namespace DRAROLIO.Core.Tests
             var table = new List<Person> { ana, new Person { Name = "Luis", Age = 41, Code = "L2" } }.ConvertToDataSet().Tables[0];
             Assert.Equal(2, table.Rows.Count);
             Assert.Equal("41", table.Rows[1]["Age"].ToString());
+
+            // A subclass's extra properties have no column and are left out.
+            var mixed = new List<Person> { new Student { Name = "Eva", Grade = "5A" } }.ConvertToDataSet().Tables[0];
+            Assert.Equal(new[] { "Name", "Age", "Code" }, mixed.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal("Eva", mixed.Rows[0]["Name"]);
+
+            // Display with only an order keeps the property name.
+            Assert.Equal("Grade", ObjectUtils.GetFieldDisplay(typeof(Student).GetProperty("Grade")));
         }
 
         [Fact]
@@ -62,6 +79,7 @@ namespace DRAROLIO.Core.Tests
             Assert.Equal(1704067200, new DateTime(2024, 1, 1).ToUnixTimestamp());
             Assert.Equal(new DateTime(2024, 1, 1, 7, 0, 0), new DateTime(2024, 1, 1, 12, 0, 0).ToTimeZoneFromUTC("America/Bogota"));
             Assert.Equal(new DateTime(2024, 1, 1, 12, 0, 0), new DateTime(2024, 1, 1, 12, 0, 0).ToTimeZoneFromUTC("No/Such_Zone"));
+            Assert.Equal(new DateTime(2024, 1, 1, 7, 0, 0), new DateTime(2024, 1, 1, 12, 0, 0, DateTimeKind.Local).ToTimeZoneFromUTC("America/Bogota"));
 
             Assert.Equal("26h", new TimeSpan(1, 2, 0, 0).ConverToTimeSpan());
             Assert.Equal("2h 5m", new TimeSpan(2, 5, 0).ConverToTimeSpan());
@@ -89,6 +107,7 @@ namespace DRAROLIO.Core.Tests
                 Assert.Equal("Cero", LocalizationUtils.NumberToWords(0m));
                 Assert.Equal("Doscientos cuarenta y ocho mil veintiocho pesos con cincuenta centavos", LocalizationUtils.CurrencyToWords(248028.5m));
                 Assert.Equal("Quince con 05/100 soles", LocalizationUtils.CurrencyToWords(15.05m, "es", "es-PE"));
+                Assert.Equal("Cuarenta mil millones ciento veintitrés pesos", LocalizationUtils.CurrencyToWords(40000000123m));
                 Assert.Equal("DD/MM/YYYY", LocalizationUtils.ConvertToMomentJSDateTimeFormat("dd/MM/yyyy"));
             }
             finally

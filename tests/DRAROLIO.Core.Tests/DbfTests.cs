@@ -20,6 +20,12 @@ namespace DRAROLIO.Core.Tests
             public bool Activo { get; set; }
         }
 
+        public class Cargo
+        {
+            public char Tipo { get; set; }
+            public string Descripcion { get; set; }
+        }
+
         public class Movimiento
         {
             public string Codigo { get; set; }
@@ -47,6 +53,14 @@ namespace DRAROLIO.Core.Tests
             Assert.Equal(new[] { "Peña Núñez", "1234.57", "20240229", "", "T" }, table[0]);
             Assert.Equal(new[] { "", "0.50", "20231201", "20240115", "F" }, table[1]);
             Assert.Equal(0x1A, file[file.Length - 1]);
+
+            // A char is a one-letter text, and a long property name is cut to ten characters.
+            using (var dbf = new DBFGenerator())
+            {
+                dbf.CreateTable(new[] { new Cargo { Tipo = 'M', Descripcion = "Matrícula" } });
+                Assert.Equal(new[] { "M", "Matrícula" }, Read(((MemoryStream)dbf.Save()).ToArray(), out fields).Single());
+            }
+            Assert.Equal(new[] { "Tipo C 1 0", "Descripcio C 200 0" }, fields);
         }
 
         [Fact]

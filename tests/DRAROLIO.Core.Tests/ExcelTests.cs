@@ -51,6 +51,9 @@ namespace DRAROLIO.Core.Tests
 
             [DisplayName("id")]
             public int Id { get; set; }
+
+            [Display(Order = 1)]
+            public decimal Extra { get; set; }
         }
 
         private static readonly List<Sale> Sales = new List<Sale>
@@ -94,6 +97,7 @@ namespace DRAROLIO.Core.Tests
                 Assert.Equal("Total", table.Columns["Third"].Caption);
                 Assert.Equal("suma (2)", table.Columns["Fourth"].Caption);
                 Assert.Equal("code", table.Columns["Id"].Caption);
+                Assert.Equal("Extra", table.Columns["Extra"].Caption);
             }
         }
 

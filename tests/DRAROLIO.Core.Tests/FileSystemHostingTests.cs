@@ -38,10 +38,18 @@ namespace DRAROLIO.Core.Tests
             Assert.Equal("uno dos", Read("docs/a.txt"));
             Assert.True(File.Exists(Path.Combine(root, "docs", "sub", "b.txt")));
 
+            // Two readers share a stored file.
+            using (var first = files.GetFile("docs/a.txt"))
+                Assert.Equal("uno dos", Read("docs/a.txt"));
+
             files.Copy("docs/a.txt", "docs/c.txt");
             files.Move("docs/c.txt", "docs/d.txt");
             Assert.False(files.Exists("docs/c.txt"));
             Assert.Equal(new[] { "docs/a.txt", "docs/d.txt" }, files.GetFilesFolder("docs/").OrderBy(f => f));
+            // A new destination folder is made for a copy or a move.
+            files.Copy("docs/a.txt", "otros/x/a.txt");
+            files.Move("otros/x/a.txt", "movidos/y/a.txt");
+            Assert.Equal("uno dos", Read("movidos/y/a.txt"));
 
             files.CopyFolder("docs", "backup").GetAwaiter().GetResult();
             Assert.Equal("tres", Read("backup/sub/b.txt"));

@@ -51,7 +51,7 @@ namespace DRAROLIO.Core.Tests
                 new EmailRecipient("ana@example.com", "Ana", new Dictionary<string, string> { ["nombre"] = "Ana", ["codigo"] = "A-1", ["transaction_id"] = "101" }),
                 new EmailRecipient("luis@example.com", "Luis", new Dictionary<string, string> { ["##codigo##"] = "L-2", ["transaction_id"] = "102" }),
             };
-            var attachments = new Dictionary<string, Stream> { ["informe.txt"] = new MemoryStream(Encoding.UTF8.GetBytes("hola mundo")) };
+            var attachments = new Dictionary<string, Stream> { ["Informe año & notas.txt"] = new MemoryStream(Encoding.UTF8.GetBytes("hola mundo")) };
 
             await new SchoolMailing().SendTemplateAsync("bienvenida", From, to, attachments, new[] { new MailAddress("copia@example.com") });
 
@@ -66,7 +66,7 @@ namespace DRAROLIO.Core.Tests
             Assert.Equal(new[] { "101", "102" }, sent.Select(m => (string)m["customArgs"]["transaction_id"]));
             Assert.Equal("pruebas", (string)sent[1]["customArgs"]["origen"]);
             var attachment = sent[1]["attachments"].Single();
-            Assert.Equal(("informe.txt", "application/octet-stream", 10), ((string)attachment["filename"], (string)attachment["type"], (int)attachment["size"]));
+            Assert.Equal(("Informe año & notas.txt", "application/octet-stream", 10), ((string)attachment["filename"], (string)attachment["type"], (int)attachment["size"]));
         }
 
         [Fact]

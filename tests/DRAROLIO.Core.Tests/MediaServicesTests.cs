@@ -48,6 +48,10 @@ namespace DRAROLIO.Core.Tests
             var sas = await Assets().ListContainerSasAsync("media", "drarolio", "input-" + key, AssetContainerPermission.ReadWrite, DateTime.UtcNow.AddMinutes(5));
             var blob = new BlobContainerClient(new Uri(sas.AssetContainerSasUrls[0])).GetBlobClient("lesson.mp4");
             Assert.Equal(Video, (await blob.DownloadContentAsync()).Value.Content.ToArray());
+
+            // The same path again replaces the uploaded file and queues a new job.
+            Assert.Equal(key, await RunAsync(new MediaServices(), path));
+            Assert.Equal(JobState.Queued, (await RowAsync(key)).Status);
         }
 
         [Fact]
@@ -80,7 +84,7 @@ namespace DRAROLIO.Core.Tests
         }
 
         [Fact]
-        public async Task GetUrls_GivesStreamAndDownloadUrlsOnTheCdn_OnlyOnce()
+        public async Task GetUrls_GivesStreamAndDownloadUrlsOnTheCdn_AgainOnALaterCall()
         {
             TestSettings.Apply();
             var media = new MediaServices();
@@ -93,7 +97,7 @@ namespace DRAROLIO.Core.Tests
 
             Assert.Contains(urls, u => u.Item1 == "stream" && u.Item2.StartsWith("https://cdn.localhost/"));
             Assert.Contains(urls, u => u.Item1 == "download" && u.Item2.StartsWith("https://cdn.localhost/") && u.Item2.EndsWith("/lesson.mp4"));
-            await Assert.ThrowsAsync<RestException>(() => media.GetUrls(key));
+            Assert.Equal(urls, await media.GetUrls(key));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Web;
 using DRAROLIO.Core.Cache;
 using DRAROLIO.Core.Payments;
 using Hangfire.Server;
@@ -83,11 +84,14 @@ namespace DRAROLIO.Core.Tests
             var manager = NewManager(repo);
             var payment = NewPayment(manager);
 
-            var url = manager.RedirectToPaymentGateway(payment, "http://127.0.0.1/volver", redirectUrl: true);
+            var url = manager.RedirectToPaymentGateway(payment, "http://127.0.0.1/volver?curso=5&pago=1", redirectUrl: true);
 
             Assert.Equal($"{Gateways.Url}placetopay/spa/session/{payment.RequestId}", url);
             Assert.Equal(payment.RequestId, Pending(repo, payment.TransactionId).RequestId);
             Assert.Equal("VISA,MASTERCARD,AMEX,PSE", SentPaymentMethod(payment));
+            // The return URL travels whole as one parameter of the response URL.
+            var back = HttpUtility.ParseQueryString(new Uri((string)WebApisReceived.Of("placetopay").Last()["returnUrl"]).Query);
+            Assert.Equal(("http://127.0.0.1/volver?curso=5&pago=1", null), (back["returnUrl"], back["pago"]));
 
             var cash = NewPayment(manager);
             manager.RedirectToPaymentGateway(cash, "http://127.0.0.1/volver", efectivo: true, redirectUrl: true);

@@ -53,6 +53,30 @@ namespace DRAROLIO.Core.Tests
             Assert.Null(RedisCacheManager.Get<Item>(key));
         }
 
+        /// <summary>
+        /// Run in a domain of its own, where no connection is made yet: the first use finds no
+        /// Redis, the next one is given Redis and stores the key there.
+        /// </summary>
+        private static void FirstUseWithoutRedis()
+        {
+            var key = (string)AppDomain.CurrentDomain.GetData("key");
+            TestSettings.Apply(new Dictionary<string, string> { ["ConnectionStrings:Redis"] = "127.0.0.1:6390,connectTimeout=300" });
+            RedisCacheManager.Set(key, "uno", TimeSpan.FromMinutes(1));
+            TestSettings.Apply();
+            RedisCacheManager.Set(key, "dos", TimeSpan.FromMinutes(1));
+        }
+
+        [Fact]
+        public void Connection_IsTriedAgainAfterAFailedFirstUse()
+        {
+            var key = "retry_" + Guid.NewGuid().ToString("N");
+            var domain = AppDomain.CreateDomain("redis-retry", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("key", key);
+            domain.DoCallBack(FirstUseWithoutRedis);
+
+            Assert.Equal("\"dos\"", (string)Server.StringGet(key));
+        }
+
         [Fact]
         public void Set_NullInvalidatesTheKey()
         {

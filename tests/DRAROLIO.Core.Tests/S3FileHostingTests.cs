@@ -15,6 +15,7 @@ namespace DRAROLIO.Core.Tests
     {
         private const string Bucket = "drarolio-tests";
         private readonly S3FileHostingService service;
+        private readonly AmazonS3Client s3;
         // Every test works in a folder of its own.
         private readonly string folder = "t" + Guid.NewGuid().ToString("N");
 
@@ -22,9 +23,9 @@ namespace DRAROLIO.Core.Tests
         {
             TestSettings.Apply();
             // The bucket is made here, with the same endpoint and keys the service reads.
-            var client = new AmazonS3Client(Config.GetValue("S3", "AccessKey"), Config.GetValue("S3", "SecretAccessKey"),
+            s3 = new AmazonS3Client(Config.GetValue("S3", "AccessKey"), Config.GetValue("S3", "SecretAccessKey"),
                 new AmazonS3Config { ServiceURL = Config.GetValue("S3", "ServiceUrl"), ForcePathStyle = true });
-            client.PutBucket(new PutBucketRequest { BucketName = Bucket });
+            s3.PutBucket(new PutBucketRequest { BucketName = Bucket });
             service = new S3FileHostingService(Bucket);
         }
 
@@ -55,6 +56,12 @@ namespace DRAROLIO.Core.Tests
             Assert.True(await service.ExistsAsync($"{folder}/pub.txt"));
             Assert.False(service.Exists($"{folder}/none.txt"));
             Assert.False(await service.ExistsAsync($"{folder}/none.txt"));
+
+            // A name with no folder part is a key of its own at the top of the bucket.
+            Assert.Equal($"{folder}.txt", service.SaveFile($"{folder}.txt", Text("top"), renameIfExists: true));
+            Assert.Equal("top", Read($"{folder}.txt"));
+            service.Delete($"{folder}.txt");
+            Assert.False(service.Exists($"{folder}.txt"));
         }
 
         [Fact]
@@ -87,13 +94,22 @@ namespace DRAROLIO.Core.Tests
             service.SaveFile($"{folder}/src/private.txt", Text("p"));
             service.SaveFile($"{folder}/src/public.txt", Text("q"), isPublic: true);
             service.SaveFile($"{folder}/src/sub/deep.txt", Text("d"));
+            Assert.Equal($"{folder}/src/Acta final.txt", service.SaveFile($"{folder}/src/Acta final.txt", Text("a"), ignoreNameSafe: true));
+            // Read by one other account only: still private.
+            s3.PutObject(new PutObjectRequest
+            {
+                BucketName = Bucket, Key = $"{folder}/src/shared.txt", ContentBody = "s",
+                Grants = { new S3Grant { Grantee = new S3Grantee { CanonicalUser = "79a59df900b949e55d96a1e698fbacedfd6e09d98eacf8f8d5218e7cd47ef2be" }, Permission = S3Permission.READ } }
+            });
 
             await service.CopyFolder($"{folder}/src", $"{folder}/dst");
 
             Assert.Equal("p", Read($"{folder}/dst/private.txt"));
             Assert.Equal("q", Read($"{folder}/dst/public.txt"));
             Assert.Equal("d", Read($"{folder}/dst/sub/deep.txt"));
+            Assert.Equal("a", Read($"{folder}/dst/Acta final.txt"));
             Assert.NotEqual(service.GetPublicUrl($"{folder}/dst/private.txt"), service.GetUrl($"{folder}/dst/private.txt"));
+            Assert.NotEqual(service.GetPublicUrl($"{folder}/dst/shared.txt"), service.GetUrl($"{folder}/dst/shared.txt"));
             Assert.Equal(service.GetPublicUrl($"{folder}/dst/public.txt"), service.GetUrl($"{folder}/dst/public.txt"));
             Assert.True(service.Exists($"{folder}/src/sub/deep.txt"));
         }

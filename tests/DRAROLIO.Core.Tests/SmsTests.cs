@@ -40,6 +40,11 @@ namespace DRAROLIO.Core.Tests
 
             Assert.Equal("true", result.Success);
             Assert.Equal(EachWithOwnTokens, Sent("inalambria"));
+
+            // Quotes and backslashes in a value stay part of it.
+            var quoted = new SMSRecipient("573001110003", "Eva", 13, 7, "app", new Dictionary<string, string> { ["##Nombre##"] = "Eva \"la 2\\3\"" });
+            Assert.Equal("true", (await sender.Send(new List<SMSRecipient> { quoted }, "Hola ##Nombre##")).Success);
+            Assert.Equal(("573001110003", "Hola Eva \"la 2\\3\""), Sent("inalambria").Last());
         }
 
         [Fact]
@@ -65,6 +70,8 @@ namespace DRAROLIO.Core.Tests
             Assert.Equal(new[] { ("7-app-3", 250), ("7-app-2", 250), ("7-app-1", 1) }, blocks.Select(b => (b.Key, b.Count())));
             Assert.Equal(("573000000501", "Debe 501"), Sent("inalambria").Last());
             Assert.Equal("7-app-1", result.TransactionNumber);
+
+            await Assert.ThrowsAsync<UserException>(() => sender.SendBatch(new List<SMSRecipient>(), "Debe ##Valor##"));
         }
 
         [Fact]

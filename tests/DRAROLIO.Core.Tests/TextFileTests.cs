@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using DRAROLIO.Core.IO.TextFiles.CSV;
 using DRAROLIO.Core.IO.TextFiles.FixedWidth;
 using Xunit;
@@ -37,6 +38,10 @@ namespace DRAROLIO.Core.Tests
             var text = new CSVTextFileGenerator<Row>(';', true).GenerateAsText(Rows);
 
             Assert.Equal("Code;Fecha;Amount\r\nA1;2024-03-01;150\r\nLONGCODE;;7\r\n".Replace("\r\n", Environment.NewLine), text);
+
+            // A value holding the delimiter or a quote is quoted.
+            var quoted = new CSVTextFileGenerator<Row>(';', false).GenerateAsText(new List<Row> { new Row { Code = "A;\"1\"", Amount = 2 } });
+            Assert.Equal("\"A;\"\"1\"\"\";;2" + Environment.NewLine, quoted);
         }
 
         [Fact]
@@ -45,6 +50,10 @@ namespace DRAROLIO.Core.Tests
             var text = new FixedWidthTextFileGenerator<Row>('0', false).GenerateAsText(Rows);
 
             Assert.Equal("A1002024030100150\r\nLONG0000000000007\r\n".Replace("\r\n", Environment.NewLine), text);
+
+            // The stream comes back at its start.
+            using (var reader = new StreamReader(new FixedWidthTextFileGenerator<Row>('0', false).Generate(Rows)))
+                Assert.Equal(text, reader.ReadToEnd());
         }
     }
 }

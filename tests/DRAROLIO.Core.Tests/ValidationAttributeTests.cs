@@ -27,6 +27,17 @@ namespace DRAROLIO.Core.Tests
             [DateCompare(CompareType.GreaterOrEqualsThan, "Start", ErrorMessage = "Fin antes de inicio")]
             public DateTime End { get; set; }
 
+            [DateCompare(CompareType.Future, "Start", ErrorMessage = "Vence antes de inicio")]
+            public DateTime? Due { get; set; }
+
+            [TimeCompare(CompareType.Future, ErrorMessage = "Hora pasada")]
+            public DateTime? Alarm { get; set; }
+
+            public DateTime? Day { get; set; }
+
+            [TimeCompare(CompareType.GreaterThan, currentDate: "Day", ErrorMessage = "Turno antes de hoy")]
+            public DateTime? Slot { get; set; }
+
             public int Decimales { get; set; }
 
             [DecimalesNota("Decimales", ErrorMessage = "Máximo {1} decimales")]
@@ -44,11 +55,13 @@ namespace DRAROLIO.Core.Tests
         public void ServerRules_CompareWithOtherPropertiesAndToday()
         {
             var start = new DateTime(2024, 3, 1, 8, 0, 0);
-            var valid = new Booking { Min = 1, Max = 2, Birth = DateTime.Today.AddDays(-1), Start = start, End = start, Decimales = 1, Nota = 4.25m };
+            var valid = new Booking { Min = 1, Max = 2, Birth = DateTime.Today.AddDays(-1), Start = start, End = start, Decimales = 1, Nota = 4.25m,
+                Due = start.AddDays(1), Alarm = DateTime.Now.AddHours(1), Day = DateTime.Today.AddDays(1), Slot = start };
             Assert.Empty(Validate(valid));
 
-            var invalid = new Booking { Min = 2, Max = 2, Birth = DateTime.Today, Start = start, End = start.AddMinutes(-1) };
-            Assert.Equal(new[] { "Debe ser pasada", "Fin antes de inicio", "Max debe superar Min" }, Validate(invalid));
+            var invalid = new Booking { Min = 2, Max = 2, Birth = DateTime.Today, Start = start, End = start.AddMinutes(-1),
+                Due = start.AddDays(-1), Alarm = DateTime.Now.AddHours(-1), Day = DateTime.Today.AddDays(-1), Slot = start };
+            Assert.Equal(new[] { "Debe ser pasada", "Fin antes de inicio", "Hora pasada", "Max debe superar Min", "Turno antes de hoy", "Vence antes de inicio" }, Validate(invalid));
         }
 
         private class BookingController : Controller

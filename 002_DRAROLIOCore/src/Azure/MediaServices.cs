@@ -28,8 +28,8 @@ namespace DRAROLIO.Core.Azure
         readonly TableStorage storage;
         readonly string TenantId, ApiClientId, ApiClientSecret, ResourceGroup, AccountName, CDN, SubscriptionId;
         /// <summary>
-        /// Reassigned on each public call, so private helpers rely on a public method having
-        /// created it first.
+        /// Reassigned on each public call, which disposes the one before, so private helpers rely
+        /// on a public method having created it first.
         /// </summary>
         IAzureMediaServicesClient client;
         /// <summary>
@@ -138,8 +138,7 @@ namespace DRAROLIO.Core.Azure
 
                 client = await CreateMediaServicesClientAsync();
 
-                // Creating a locator whose name already exists fails, so calling this twice for
-                // one key throws on the second call.
+                // The locator made by an earlier call for the same key is used again.
                 StreamingLocator locator = await CreateStreamingLocatorAsync(outputAssetName, locatorName);
 
                 IList<Tuple<string, string>> listUrls = await GetStreamingUrlsAsync(locator.Name);
@@ -179,6 +178,7 @@ namespace DRAROLIO.Core.Azure
         {
             var credentials = await GetCredentialsAsync();
 
+            this.client?.Dispose();
             var client = new AzureMediaServicesClient(new Uri("https://management.azure.com/"), credentials)
             {
                 SubscriptionId = SubscriptionId
@@ -253,8 +253,8 @@ namespace DRAROLIO.Core.Azure
             BlobClient blob = container.GetBlobClient(Path.GetFileName(fileToUpload));
 
             // Uploads from the stream's current position; a stream already read to the end uploads
-            // an empty blob.
-            await blob.UploadAsync(content);
+            // an empty blob. A run for the same path again replaces the blob it uploaded before.
+            await blob.UploadAsync(content, overwrite: true);
 
             return asset;
         }
@@ -362,7 +362,7 @@ namespace DRAROLIO.Core.Azure
         }
 
         /// <summary>  
-        /// Creates a StreamingLocator for the specified asset and with the specified streaming policy name.  
+        /// Gets the StreamingLocator of that name, or creates it for the specified asset and with the specified streaming policy name.  
         /// Once the StreamingLocator is created the output asset is available to clients for playback.  
         /// </summary>  
         /// <param name="assetName">The output asset name.</param>  
@@ -370,7 +370,7 @@ namespace DRAROLIO.Core.Azure
         /// <returns></returns>  
         async Task<StreamingLocator> CreateStreamingLocatorAsync(string assetName, string locatorName)
         {
-            StreamingLocator locator = await client.StreamingLocators.CreateAsync(
+            StreamingLocator locator = await client.StreamingLocators.GetAsync(ResourceGroup, AccountName, locatorName) ?? await client.StreamingLocators.CreateAsync(
                 ResourceGroup,
                 AccountName,
                 locatorName,

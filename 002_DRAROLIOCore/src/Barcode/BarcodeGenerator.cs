@@ -42,28 +42,29 @@ namespace DRAROLIO.Core.Barcode
             textEncryp = textEncryp.PadRight(12, '0');
 
             var codeEan13BarcodeDraw = BarcodeDrawFactory.CodeEan13WithChecksum;
-            var codeReference = codeEan13BarcodeDraw.Draw(textEncryp, height, 2);
+            using var codeReference = codeEan13BarcodeDraw.Draw(textEncryp, height, 2);
 
-            // The Graphics, brush and font created here are never disposed.
-            var graphics = Graphics.FromImage(image);
-            var brush = new SolidBrush(Color.Black);
+            // The Graphics, brush, font and format made here are released when the method ends.
+            using var graphics = Graphics.FromImage(image);
+            using var brush = new SolidBrush(Color.Black);
 
             graphics.DrawImage(codeReference, new Rectangle(x, y, width, height));
 
-            var font = new Font("Verdana", 8);
+            using var font = new Font("Verdana", 8);
             // Recomputes the check digit so the caption shows the same 13 digits the barcode
             // encodes.
             var textChek = textEncryp + CalculateChecksumDigit(textEncryp);
 
             var measureString = graphics.MeasureString(textChek, font);
+            using var format = new StringFormat()
+            {
+                Alignment = StringAlignment.Center
+            };
             // The caption starts at y + height, just under the bars, so the image must leave room
             // below the barcode for one line of text.
             graphics.DrawString(textChek, font, brush,
                 new Rectangle(x, y + height, width, (int)measureString.Height),
-                new StringFormat()
-                {
-                    Alignment = StringAlignment.Center
-                }
+                format
             );
 
             return image;
@@ -255,7 +256,9 @@ namespace DRAROLIO.Core.Barcode
             }
 
             //agregarle el ultimo para formar el 13
-            if (chars.Length % 2 == 1)
+            // A last group of two characters gave only its first one above, so its second is
+            // added unchanged; any length keeps its number of digits.
+            if (chars.Length % 3 == 2)
             {
                 inter = String.Concat(inter, chars[chars.Length - 1].ToString());
             }
@@ -391,14 +394,14 @@ namespace DRAROLIO.Core.Barcode
                 }
             }
 
-            // Mirrors Encrypt's odd-length rule by appending the last character unchanged.
-            if (texto.Length % 2 == 1)
+            // Mirrors Encrypt's rule for a last group of two by appending the last character
+            // unchanged.
+            if (texto.Length % 3 == 2)
             {
                 chars = String.Concat(chars, textoAux[textoAux.Length - 1].ToString());
             }
 
-            // Undoes the first pass character by character. The loop is bounded by texto.Length,
-            // so chars must be at least that long or indexing throws.
+            // Undoes the first pass character by character; chars is as long as texto.
             for (int i = 0; i < texto.Length; i++)
             {
                 var num = chars[i];
@@ -447,10 +450,10 @@ namespace DRAROLIO.Core.Barcode
         /// <returns></returns>
         public static Bitmap GenerarQR(string str)
         {
-            QRCodeGenerator qr = new QRCodeGenerator();
-            QRCodeData Data = qr.CreateQrCode(str, QRCodeGenerator.ECCLevel.L);
+            using QRCodeGenerator qr = new QRCodeGenerator();
+            using QRCodeData Data = qr.CreateQrCode(str, QRCodeGenerator.ECCLevel.L);
 
-            QRCode qrCode = new QRCode(Data);
+            using QRCode qrCode = new QRCode(Data);
             return qrCode.GetGraphic(10);
 
         }

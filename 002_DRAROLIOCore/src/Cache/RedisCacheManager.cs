@@ -29,15 +29,15 @@ namespace DRAROLIO.Core.Cache
         private static System.Timers.Timer resetTimer;
 
         /// <summary>
-        /// Lazy so the connection is made on first use, once, and is shared; TLS 1.2 is forced on
-        /// the parsed settings.
+        /// Lazy so the connection is made on first use and is shared; a connection that fails is
+        /// not kept, so the next use tries again. TLS 1.2 is forced on the parsed settings.
         /// </summary>
         private static Lazy<ConnectionMultiplexer> lazyConnection = new Lazy<ConnectionMultiplexer>(() =>
         {
             var config = ConfigurationOptions.Parse(Config.GetConnectionString("Redis"));
             config.SslProtocols = SslProtocols.Tls12;
             return ConnectionMultiplexer.Connect(config);
-        });
+        }, LazyThreadSafetyMode.PublicationOnly);
 
         /// <summary>
         /// Every 5 minutes the error window restarts, but only while healthy, so old errors do not
@@ -161,6 +161,28 @@ namespace DRAROLIO.Core.Cache
         }
 
         /// <summary>
+        /// Sets the key only when it is absent, checking and setting in one step, and tells whether
+        /// it did. An error counts toward contingency and answers true, as a failed IsSet lets the
+        /// caller go on.
+        /// </summary>
+        public static bool SetIfNotExists<T>(string key, T data, TimeSpan cacheTime)
+        {
+            try
+            {
+                if (contingencyMode)
+                {
+                    return System.Runtime.Caching.MemoryCache.Default.Add(key, data, DateTimeOffset.Now + cacheTime);
+                }
+                return Cache.StringSet(key, JsonConvert.SerializeObject(data), cacheTime, When.NotExists);
+            }
+            catch (Exception ex)
+            {
+                HandleError(ex);
+                return true;
+            }
+        }
+
+        /// <summary>
         /// Any first failure, including one in contingency mode, is retried once against Redis
         /// before it is counted.
         /// </summary>
@@ -223,12 +245,12 @@ namespace DRAROLIO.Core.Cache
 
         /// <summary>
         /// Average since the stopwatch last restarted, e.g. 150 errors over 1.2 minutes gives 125,
-        /// which is over the limit. Right after a restart the elapsed time is tiny, so a single
-        /// error can give a huge rate.
+        /// which is over the limit. Within the first minute the count itself is the rate, so a
+        /// single error right after a restart does not trip it.
         /// </summary>
         private static double ErrorsPerMinute
         {
-            get { return errorCount / stopWatch.Elapsed.TotalMinutes; }
+            get { return errorCount / Math.Max(stopWatch.Elapsed.TotalMinutes, 1); }
         }
 
         /// <summary>

@@ -118,6 +118,7 @@ namespace DRAROLIO.Core.Drawing
             thumbnail = GetThumbnail(sourceImage, (int)width, (int)height);
 
             ImageUtils.CompressAndSaveImage(thumbnail, destStream, quality);
+            thumbnail.Dispose();
             // Rewinds so the caller can read from the start; the stream must be seekable.
             destStream.Position = 0;
         }

@@ -21,8 +21,17 @@ namespace DRAROLIO.Core.Drawing
         public TiffImageSplitter(Stream inputStream)
         {
             this.inputStream = inputStream;
-            decoder = new TiffBitmapDecoder(inputStream,
-                BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+            try
+            {
+                decoder = new TiffBitmapDecoder(inputStream,
+                    BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+            }
+            catch
+            {
+                // No splitter is made to dispose, so the stream it would own is closed here.
+                inputStream.Dispose();
+                throw;
+            }
         }
 
         public int PageCount

@@ -21,8 +21,8 @@ namespace DRAROLIO.Core.IO
 
         /// <summary>
         /// A null or empty root falls back to the configured Files/RootPath, then to a fixed drive
-        /// folder. A relative root is mapped through the current web request, so outside a request
-        /// it ends up null.
+        /// folder. A relative root is mapped through the current web request, or outside a request
+        /// taken from the application's folder.
         /// </summary>
         public FileSystemHostingService(string rootPath)
         {
@@ -33,7 +33,7 @@ namespace DRAROLIO.Core.IO
                 p = string.IsNullOrEmpty(filesRoot) ? "C:\\Archivos" : filesRoot;
             }
 
-            this.rootPath = Path.IsPathRooted(p) ? p : HttpContext.Current?.Server.MapPath(p);
+            this.rootPath = Path.IsPathRooted(p) ? p : HttpContext.Current?.Server.MapPath(p) ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, p);
         }
 
         public string SaveFile(string filePath, Stream fileContents, bool isPublic = false, bool append = false, bool renameIfExists = false, bool ignoreNameSafe = false)
@@ -62,14 +62,14 @@ namespace DRAROLIO.Core.IO
         {
             var p = ResolvePath(filePath);
             // The caller owns the returned stream and must dispose it, since it holds the file
-            // open.
-            return new FileStream(p, FileMode.Open);
+            // open for reading, which other readers share.
+            return new FileStream(p, FileMode.Open, FileAccess.Read);
         }
 
         public Stream GetFile(string filePath)
         {
             var p = ResolvePath(filePath);
-            return new FileStream(p, FileMode.Open);
+            return new FileStream(p, FileMode.Open, FileAccess.Read);
         }
 
         public string GetUrl(string filePath, bool expires = true, bool attachment = false, string replaceFilename = null)
@@ -99,7 +99,8 @@ namespace DRAROLIO.Core.IO
             var filename = Path.GetFileName(filePath);
             var f = renameIfExists ? GetSafeFileName(destinationPath) : destinationPath;
             // File.Move throws if the destination already exists, so without renameIfExists the
-            // destination must be free.
+            // destination must be free. A missing destination folder is created, as in SaveFile.
+            Directory.CreateDirectory(Path.GetDirectoryName(ResolvePath(f)));
             File.Move(ResolvePath(filePath), ResolvePath(f));
             return f;
         }
@@ -114,6 +115,7 @@ namespace DRAROLIO.Core.IO
         {
             var filename = Path.GetFileName(filePath);
             var f = renameIfExists ? GetSafeFileName(destinationPath) : destinationPath;
+            Directory.CreateDirectory(Path.GetDirectoryName(ResolvePath(f)));
             File.Copy(ResolvePath(filePath), ResolvePath(f));
             return f;
         }
@@ -197,13 +199,14 @@ namespace DRAROLIO.Core.IO
 
         public string GetSafeFileName(string filePath, bool unique, bool ignoreNameSafe = false)
         {
-            var result = GetSafeFileNameAsync(filePath, unique).GetAwaiter().GetResult();
+            var result = GetSafeFileNameAsync(filePath, unique, ignoreNameSafe).GetAwaiter().GetResult();
             return result;
         }
 
         /// <summary>
-        /// Accent-folds the name, turns spaces into underscores and strips special characters. It
-        /// always returns forward slashes, so "x\Año 1.pdf" becomes "x/Ano_1.pdf".
+        /// Accent-folds the name, turns spaces into underscores and strips special characters,
+        /// unless ignoreNameSafe keeps it. It always returns forward slashes, so "x\Año 1.pdf"
+        /// becomes "x/Ano_1.pdf".
         /// </summary>
         public async Task<string> GetSafeFileNameAsync(string filePath, bool unique, bool ignoreNameSafe = false)
         {
@@ -211,7 +214,7 @@ namespace DRAROLIO.Core.IO
             var fileName = Path.GetFileName(filePath);
             var extension = Path.GetExtension(fileName);
             var filenameOnly = Path.GetFileNameWithoutExtension(fileName);
-            string fileNameSafe = StringHelpers.RemoveSpecialCharacters(StringHelpers.AccentFold(filenameOnly).Replace(" ", "_"));
+            string fileNameSafe = ignoreNameSafe ? filenameOnly : StringHelpers.RemoveSpecialCharacters(StringHelpers.AccentFold(filenameOnly).Replace(" ", "_"));
             var fileRenamed = fileNameSafe;
 
             if (unique)

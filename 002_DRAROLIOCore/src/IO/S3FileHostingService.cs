@@ -41,7 +41,7 @@ namespace DRAROLIO.Core.IO
             {
                 RegionEndpoint = RegionEndpoint.USEast1,
                 BufferSize = 65536,
-                UseHttp = true,
+                UseHttp = false,
                 ConnectionLimit = 128
             };
             var serviceUrl = Config.GetValue("S3", "ServiceUrl");
@@ -64,7 +64,7 @@ namespace DRAROLIO.Core.IO
             var path = SafePath(filePath);
             // As on disk, append does not rename; S3 has no append, so the upload replaces the
             // object.
-            path = GetSafeFileName(path, renameIfExists && !append);
+            path = GetSafeFileName(path, renameIfExists && !append, ignoreNameSafe);
 
             transferUtility.Upload(new TransferUtilityUploadRequest()
             {
@@ -87,7 +87,7 @@ namespace DRAROLIO.Core.IO
 
             var contentType = MimeMapping.GetMimeMapping(filePath);
             var path = SafePath(filePath);
-            path = await GetSafeFileNameAsync(path, renameIfExists && !append);
+            path = await GetSafeFileNameAsync(path, renameIfExists && !append, ignoreNameSafe);
 
             await transferUtility.UploadAsync(new TransferUtilityUploadRequest()
             {
@@ -159,9 +159,9 @@ namespace DRAROLIO.Core.IO
         public string GetPublicUrl(string filePath)
         {
             var path = SafePath(filePath);
-            // The path is only normalised, not escaped, so spaces or special characters reach the
-            // URL as they are.
-            return $"https://cdn.files.example/{path}";
+            // Each segment of the key is escaped, so spaces or reserved characters stay part of the
+            // name.
+            return $"https://cdn.files.example/{string.Join("/", path.Split('/').Select(Uri.EscapeDataString))}";
         }
 
         public Stream GetFile(string filePath)
@@ -293,7 +293,7 @@ namespace DRAROLIO.Core.IO
         {
             var path = SafePath(filePath);
             var destFile = SafePath(destinationPath);
-            destFile = GetSafeFileName(destFile, renameIfExists);
+            destFile = GetSafeFileName(destFile, renameIfExists, ignoreNameSafe);
             client.CopyObject(new CopyObjectRequest
             {
                 SourceBucket = bucket,
@@ -331,9 +331,9 @@ namespace DRAROLIO.Core.IO
                         BucketName = bucket,
                         Key = path
                     });
-                    // A file is copied as public if any of its grants is READ. When there is no
-                    // ACL data, it defaults to public.
-                    Copy(path, $"{destinationPath}/{fso.Name}", acl?.AccessControlList?.Grants?.Any(m => m.Permission.Value == "READ") ?? true, false, ignoreNameSafe: true);
+                    // A file is copied as public only if all users may read it, as GetUrl decides.
+                    // When there is no ACL data, it stays private.
+                    Copy(path, $"{destinationPath}/{fso.Name}", acl?.AccessControlList?.Grants?.Any(g => g.Grantee.URI == "http://acs.amazonaws.com/groups/global/AllUsers" && (g.Permission == S3Permission.FULL_CONTROL || g.Permission == S3Permission.READ)) ?? false, false, ignoreNameSafe: true);
                 }
             }
         }
@@ -369,7 +369,7 @@ namespace DRAROLIO.Core.IO
             var fileName = Path.GetFileName(filePath);
             var extension = Path.GetExtension(fileName);
             var filenameOnly = Path.GetFileNameWithoutExtension(fileName);
-            string fileNameSafe = StringHelpers.RemoveSpecialCharacters(StringHelpers.AccentFold(filenameOnly).Replace(" ", "_"));
+            string fileNameSafe = ignoreNameSafe ? filenameOnly : StringHelpers.RemoveSpecialCharacters(StringHelpers.AccentFold(filenameOnly).Replace(" ", "_"));
             var fileRenamed = fileNameSafe;
 
             if (unique)
@@ -381,9 +381,8 @@ namespace DRAROLIO.Core.IO
                     fileRenamed = string.Format("{0}_{1}", fileNameSafe, i++);
             }
 
-            // With no folder part, this yields a key starting with "/", which S3 treats as a
-            // different key from the one SafePath gives.
-            return pathOnly.Replace("\\", "/") + "/" + fileRenamed + extension;
+            // With no folder part, the key is the bare name, as SafePath gives it.
+            return (string.IsNullOrEmpty(pathOnly) ? "" : pathOnly.Replace("\\", "/") + "/") + fileRenamed + extension;
         }
 
         public async Task<string> GetSafeFileNameAsync(string filePath, bool unique, bool ignoreNameSafe = false)
@@ -392,7 +391,7 @@ namespace DRAROLIO.Core.IO
             var fileName = Path.GetFileName(filePath);
             var extension = Path.GetExtension(fileName);
             var filenameOnly = Path.GetFileNameWithoutExtension(fileName);
-            string filenameSafe = StringHelpers.RemoveSpecialCharacters(StringHelpers.AccentFold(filenameOnly).Replace(" ", "_"));
+            string filenameSafe = ignoreNameSafe ? filenameOnly : StringHelpers.RemoveSpecialCharacters(StringHelpers.AccentFold(filenameOnly).Replace(" ", "_"));
             var fileRenamed = filenameSafe;
 
             if (unique)
@@ -402,7 +401,7 @@ namespace DRAROLIO.Core.IO
                     fileRenamed = string.Format("{0}_{1}", filenameSafe, i++);
             }
 
-            return pathOnly.Replace("\\", "/") + "/" + fileRenamed + extension;
+            return (string.IsNullOrEmpty(pathOnly) ? "" : pathOnly.Replace("\\", "/") + "/") + fileRenamed + extension;
         }
 
         /// <summary>

@@ -55,7 +55,7 @@ namespace DRAROLIO.Core.Mailing
                     var oldAtt = new System.Net.Mail.Attachment(att.Value, att.Key);
                     attachments.Add(new Attachment
                     {
-                        Filename = EncodeHeaderValue(att.Key),
+                        Filename = att.Key,
                         Content = ToBase64(att.Value),
                         ContentId = oldAtt.ContentId,
                         Type = oldAtt.ContentType.MediaType,

@@ -255,13 +255,12 @@ namespace DRAROLIO.Core.Payments
                 ASCIIEncoding encoding = new ASCIIEncoding();
                 var data = encoding.GetBytes(objModel);
                 wrGetURL1.ContentLength = data.Length;
-                Stream newStream = wrGetURL1.GetRequestStream();
-                //Ejecutamos el envió
-                newStream.Write(data, 0, data.Length);
-                newStream.Close();
-                WebResponse objResponse = wrGetURL1.GetResponse();
-                StreamReader objReader = new StreamReader(objResponse.GetResponseStream());
-                rptaData = objReader.ReadToEnd(); objResponse.Close();
+                using (Stream newStream = wrGetURL1.GetRequestStream())
+                    //Ejecutamos el envió
+                    newStream.Write(data, 0, data.Length);
+                using (WebResponse objResponse = wrGetURL1.GetResponse())
+                using (StreamReader objReader = new StreamReader(objResponse.GetResponseStream()))
+                    rptaData = objReader.ReadToEnd();
                 
                 Logger.Instance.Debug($"Resultado {request.TransactionId}: {rptaData}", "PAGOS_ONLINE_PERU");
                 var ser = new JavaScriptSerializer();

@@ -21,10 +21,10 @@ namespace DRAROLIO.Core.Payments
         public string PayerCity { get; set; }
         public string PayerCountry { get; set; }
         /// <summary>
-        /// The getter joins the name and last name, but the setter assigns only PayerName, so a
-        /// value read and written back repeats the last name.
+        /// The getter joins the name and last name; the setter assigns PayerName, unless the value
+        /// is the full name already held, so a value read and written back changes nothing.
         /// </summary>
-        public string PayerFullName { get { return (PayerName + " " + PayerLastName).Trim(); } set { PayerName = value; } }
+        public string PayerFullName { get { return (PayerName + " " + PayerLastName).Trim(); } set { if (value != PayerFullName) PayerName = value; } }
         public string PayerEmail { get; set; }
         public string PayerMobile { get; set; }
         public int TransactionId { get; set; }

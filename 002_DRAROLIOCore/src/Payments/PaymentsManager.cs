@@ -241,9 +241,9 @@ namespace DRAROLIO.Core.Payments
                     PaymentMethod = paymentForm,
                     Expiration = expira,
                     ReturnUrl =
-                        $"{ResponseUrl.Replace("{transaction_id}", payment.TransactionId.ToString())}?returnUrl={Uri.EscapeUriString(returnUrl)}&aplentId={aplentId}",
+                        $"{ResponseUrl.Replace("{transaction_id}", payment.TransactionId.ToString())}?returnUrl={Uri.EscapeDataString(returnUrl)}&aplentId={aplentId}",
                     CancelUrl =
-                        $"{ResponseUrl.Replace("{transaction_id}", payment.TransactionId.ToString())}?returnUrl={Uri.EscapeUriString(returnUrl)}&aplentId={aplentId}&cancel=true",
+                        $"{ResponseUrl.Replace("{transaction_id}", payment.TransactionId.ToString())}?returnUrl={Uri.EscapeDataString(returnUrl)}&aplentId={aplentId}&cancel=true",
                     UserAgent = HttpContext.Current?.Request.UserAgent,
                     IpAddress = HttpContext.Current?.Request.GetClientIpAddress()
                 };
@@ -418,10 +418,11 @@ namespace DRAROLIO.Core.Payments
 
                 Logger.Instance.Debug($"Revisando transaccion: {paymentInfo.TransactionId} - aplent: {aplentId}", "PAGOSONLINE");
                 // Redis lock key scoped to institution and transaction. It stops concurrent
-                // rechecks of the same transaction within 2 minutes.
+                // rechecks of the same transaction within 2 minutes; it is taken in the same step
+                // that finds it free.
                 var tranKey = $"P2P_{aplentId}_{paymentInfo.TransactionId}";
 
-                if (RedisCacheManager.IsSet(tranKey))
+                if (!RedisCacheManager.SetIfNotExists(tranKey, "Procesando", TimeSpan.FromMinutes(2)))
                 {
                     // While the lock exists, the stored details are returned without asking the
                     // gateway.
@@ -430,7 +431,6 @@ namespace DRAROLIO.Core.Payments
                 }
                 else
                 {
-                    RedisCacheManager.Set(tranKey, "Procesando", TimeSpan.FromMinutes(2));
                     RedirectInformation rd;
 
                     // If the query fails, a synthetic FAILED status is used instead. That maps to

@@ -124,13 +124,12 @@ namespace DRAROLIO.Core.SMS
                 foreach (var token in matches)
                 {
                     // Tokens is indexed with the full "##Name##" match, so every recipient needs
-                    // that exact key or a KeyNotFoundException is thrown. Values are concatenated
-                    // without JSON escaping, so a quote in a value breaks the array.
-                    objeto.Append("\"" + token.ToString().Replace("##", "") + "\":\"" + recipient.Tokens[token.ToString()] + "\",");
+                    // that exact key or a KeyNotFoundException is thrown. Names and values are
+                    // written as JSON strings, escaped.
+                    objeto.Append(JsonConvert.ToString(token.ToString().Replace("##", "")) + ":" + JsonConvert.ToString(recipient.Tokens[token.ToString()]) + ",");
                 }
-                // The phone is written unquoted, so the destination JSON is valid only when
-                // Celular is purely numeric.
-                objeto.Append("\"PhoneNumber\":" + recipient.Celular);
+                // The phone is a JSON string too, so a plus sign or spaces keep the array valid.
+                objeto.Append("\"PhoneNumber\":" + JsonConvert.ToString(recipient.Celular));
                 objeto.Append("}");
                 datosMensaje.Add(objeto.ToString());
             };
@@ -193,8 +192,7 @@ namespace DRAROLIO.Core.SMS
         {
             try
             {
-                // Only this check's exception is the intended failure, but the catch at the end
-                // swallows it too, so callers get an empty ResultadoTransaccion instead.
+                // This check's exception, like a failed block's, reaches the caller.
                 if (recipients == null || recipients.Count == 0) throw new UserException("No se puede enviar la campaña sin destinatarios.", "0");
 
                 // Sorting copies the list, so removing sent items below does not change the
@@ -279,6 +277,7 @@ namespace DRAROLIO.Core.SMS
             }
             catch (Exception)
             {
+                throw;
             }
 
             return new ResultadoTransaccion();

@@ -54,8 +54,9 @@ namespace DRAROLIO.Core.IO.DBF
         }
 
         /// <summary>
-        /// A null property value is stored as a null field; any other value goes to the writer
-        /// unchanged, so it has to match the column type made by GetDBFColumn.
+        /// A null property value is stored as a null field and a char as a one-letter text; any
+        /// other value goes to the writer unchanged, so it has to match the column type made by
+        /// GetDBFColumn.
         /// </summary>
         private object GetDBFValue(object item, PropertyInfo prop)
         {
@@ -70,13 +71,14 @@ namespace DRAROLIO.Core.IO.DBF
             /*  Valida si el valor de la propiedad es nulo*/
             var oValue = prop.GetValue(item);
             if (oValue == null) return null;
-
+            if (type == typeof(char)) return oValue.ToString();
 
             return oValue;
         }
 
         /// <summary>
-        /// The column name comes from the property name, not from GetFieldDisplay. Any other type,
+        /// The column name comes from the property name, cut to the ten characters a DBF field
+        /// name holds, not from GetFieldDisplay. Any other type,
         /// such as long, Guid or an enum, throws, so a single unsupported property stops the whole
         /// export.
         /// </summary>
@@ -89,34 +91,35 @@ namespace DRAROLIO.Core.IO.DBF
             var nullableType = Nullable.GetUnderlyingType(type);
             var isNullable = nullableType != null;
             if (isNullable) type = nullableType;
+            var name = prop.Name.Length > 10 ? prop.Name.Substring(0, 10) : prop.Name;
 
             /*  con el tipo de dato de la propiedad, crea la respectiva columna*/
             if (type == typeof(string))
             {
                 // Strings get a fixed width of 200 characters.
-                return new DBFField(prop.Name, NativeDbType.Char, 200, 0);
+                return new DBFField(name, NativeDbType.Char, 200, 0);
             }
             else if (type == typeof(int))
             {
-                return new DBFField(prop.Name, NativeDbType.Numeric, 10, 0);
+                return new DBFField(name, NativeDbType.Numeric, 10, 0);
             }
             else if (type == typeof(decimal) || type == typeof(double) || type == typeof(float))
             {
                 // decimal, double and float all become a 12-digit column with 2 decimals, for
                 // example 1234.567 is written as 1234.57.
-                return new DBFField(prop.Name, NativeDbType.Double, 12, 2);
+                return new DBFField(name, NativeDbType.Double, 12, 2);
             }
             else if (type == typeof(DateTime))
             {
-                return new DBFField(prop.Name, NativeDbType.Date);
+                return new DBFField(name, NativeDbType.Date);
             }
             else if (type == typeof(bool))
             {
-                return new DBFField(prop.Name, NativeDbType.Logical);
+                return new DBFField(name, NativeDbType.Logical);
             }
             else if (type == typeof(char))
             {
-                return new DBFField(prop.Name, NativeDbType.Char, 1, 0);
+                return new DBFField(name, NativeDbType.Char, 1, 0);
             }
             else
                 throw new Exception("El tipo de dato " + prop.PropertyType.Name + " no está soportado todavía");
@@ -170,7 +173,7 @@ namespace DRAROLIO.Core.IO.DBF
                 var displayColumn = prop.GetCustomAttribute<DisplayAttribute>();
                 if (displayColumn != null)
                 {
-                    fieldName = displayColumn.Name;
+                    fieldName = displayColumn.GetName() ?? prop.Name;
                 }
             }
 

@@ -103,7 +103,7 @@ namespace DRAROLIO.Core.IO.Excel {
 
         public void SetBackground(ExcelRange range, string colorHex, ExcelFillStyle style = ExcelFillStyle.Solid) {
             // The fill pattern must be set before a background colour is accepted.
-            range.Style.Fill.PatternType = ExcelFillStyle.Solid;
+            range.Style.Fill.PatternType = style;
             range.Style.Fill.BackgroundColor.SetColor(ColorTranslator.FromHtml(colorHex));
         }
 
@@ -182,7 +182,7 @@ namespace DRAROLIO.Core.IO.Excel {
                     // Skip the header row so that the number formats land on the data cells only.
                     int rowR = startRow + (includeHeader ? 1 : 0);
 
-                    ExcelRange rango = _sheet.Cells[rowR, startColumn + col.Ordinal, rowR + data.Rows.Count, startColumn + col.Ordinal];
+                    ExcelRange rango = _sheet.Cells[rowR, startColumn + col.Ordinal, rowR + Math.Max(data.Rows.Count - 1, 0), startColumn + col.Ordinal];
                     // The UI hint and decimal places exist only on columns created by ToDataTable;
                     // other columns get the plain format for their type.
                     rango.Style.Numberformat.Format = GetAutoNumberFormat(col.DataType, (col is ExcelColumn) ? (col as ExcelColumn).GetFieldUIHint() : null, (col is ExcelColumn) ? (col as ExcelColumn).DecimalPlaces : null);
@@ -223,7 +223,7 @@ namespace DRAROLIO.Core.IO.Excel {
 
                 foreach (DataColumn col in data.Columns) {
                     int rowR = startRow + (includeHeader ? 1 : 0);
-                    ExcelRange rango = _sheet.Cells[rowR, startColumn + col.Ordinal, rowR + data.Rows.Count, startColumn + col.Ordinal];
+                    ExcelRange rango = _sheet.Cells[rowR, startColumn + col.Ordinal, rowR + Math.Max(data.Rows.Count - 1, 0), startColumn + col.Ordinal];
                     rango.Style.Numberformat.Format = GetAutoNumberFormat(col.DataType);
 
                     if (col.DataType == typeof(Boolean)) {
@@ -346,7 +346,7 @@ namespace DRAROLIO.Core.IO.Excel {
             else {
                 var attDisplay2 = prop.GetCustomAttribute<DisplayAttribute>();
                 if (attDisplay2 != null) {
-                    title = attDisplay2.Name;
+                    title = attDisplay2.GetName() ?? prop.Name;
                 }
             }
             IgnoreCustomTextAttribute attIgnoreCustomText = prop.GetCustomAttribute<IgnoreCustomTextAttribute>();

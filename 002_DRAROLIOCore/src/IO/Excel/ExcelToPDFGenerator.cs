@@ -15,6 +15,7 @@ namespace DRAROLIO.Core.IO.Excel
     {
         public ExcelToPDFGenerator(string codigoReporte, string sheetName = "Hoja1", ConcurrentDictionary<string, string> parametros = null) : base(sheetName, parametros)
         {
+            CodigoReporte = codigoReporte;
             // The Spire access key is read from configuration at construction time, before
             // SaveToPdf can run.
             string key = Config.GetValue("Spire", "Accesskey");

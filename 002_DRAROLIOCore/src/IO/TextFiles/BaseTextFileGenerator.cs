@@ -44,7 +44,8 @@ namespace DRAROLIO.Core.IO.TextFiles
         {
             string result = string.Empty;
 
-            // The stream is rewound because Generate returns it positioned at its end.
+            // Generate returns the stream at its start; it is rewound again in case another
+            // generator leaves it at its end.
             Stream generated = this.Generate(data);
             if (generated.CanSeek)
                 generated.Position = 0;

@@ -95,8 +95,10 @@ namespace DRAROLIO.Core.IO.TextFiles.CSV
                             }
                         }
 
-                        // Values are written as they are, so a value containing the delimiter or a
-                        // line break will shift the columns.
+                        // A value holding the delimiter, a quote or a line break is quoted, its quotes
+                        // doubled, so the columns stay in place.
+                        if (value.IndexOfAny(new[] { _delimiter, '"', '\r', '\n' }) >= 0)
+                            value = "\"" + value.Replace("\"", "\"\"") + "\"";
                         sw.Write(value + (i < propertyCount - 1 ? _delimiter.ToString() : ""));
                         i++;
                     }

@@ -29,7 +29,8 @@ namespace DRAROLIO.Core.IO.TextFiles.FixedWidth
         {
             if (encoder == null)
             {
-                encoder = Encoding.UTF8;
+                // No byte order mark, so the first field starts at the first byte.
+                encoder = new UTF8Encoding(false);
             }
 
             MemoryStream stream = new MemoryStream();
@@ -93,6 +94,8 @@ namespace DRAROLIO.Core.IO.TextFiles.FixedWidth
                     writer.WriteLine();
                 }
             }
+            // Rewind so the caller reads from the start.
+            stream.Position = 0;
             return stream;
         }
 

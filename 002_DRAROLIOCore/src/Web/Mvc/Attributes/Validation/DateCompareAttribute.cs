@@ -93,9 +93,9 @@ namespace DRAROLIO.Core.Web.Mvc.Attributes.Validation
                         if (theTime >= propTime) return ValidationResult.Success;
                         break;
                     case CompareType.Future:
-                        // With a property, Future passes when the value is on or before it, the
-                        // reverse of its meaning against today.
-                        if (theTime <= propTime) return ValidationResult.Success;
+                        // With a property, Future passes when the value is on or after it, as
+                        // against today.
+                        if (theTime >= propTime) return ValidationResult.Success;
                         break;
                     default:
                         return new ValidationResult(string.Format("CompareType not implemented", new object[] { }));

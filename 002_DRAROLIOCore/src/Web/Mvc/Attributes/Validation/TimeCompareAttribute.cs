@@ -116,9 +116,9 @@ namespace DRAROLIO.Core.Web.Mvc.Attributes.Validation
             }
             else if (CompareType == CompareType.Future)
             {
-                // The now check applies only when the value falls on the reference date; any other
-                // date passes, including past ones.
-                if ((timeToCompareValue != null && propValue.Date == theTime.Date) || (currentDateValue != null && propValue.Date == theTime.Date))
+                // The now check applies when the value falls on the reference date, or when there is
+                // no reference at all; any other date passes, including past ones.
+                if ((timeToCompareValue != null && propValue.Date == theTime.Date) || (currentDateValue != null && propValue.Date == theTime.Date) || (timeToCompareValue == null && currentDateValue == null))
                 {
                     //fecha futura incluyente hasta al final (cuando es la misma fecha, pero la hora no ha pasado aun)
                     if (theTime >= DateTime.Now)
@@ -139,7 +139,7 @@ namespace DRAROLIO.Core.Web.Mvc.Attributes.Validation
             else if (CompareType == CompareType.FutureExclusive)
             {
                 // Same as Future, but a value equal to now fails.
-                if ((timeToCompareValue != null && propValue.Date == theTime.Date) || (currentDateValue != null && propValue.Date == theTime.Date))
+                if ((timeToCompareValue != null && propValue.Date == theTime.Date) || (currentDateValue != null && propValue.Date == theTime.Date) || (timeToCompareValue == null && currentDateValue == null))
                 {
                     //fecha futura exclusiva hasta al final (cuando es la misma fecha, pero la hora no ha pasado aun)
                     if (theTime > DateTime.Now)
@@ -169,8 +169,8 @@ namespace DRAROLIO.Core.Web.Mvc.Attributes.Validation
             // No reference value means nothing to compare, so the relative types pass.
             if (timeToCompareValue == null) return ValidationResult.Success;
             // The type check runs only after the relative branches, so those cast without
-            // checking.
-            if ((timeToCompare.PropertyType != typeof(DateTime) && Nullable.GetUnderlyingType(timeToCompare.PropertyType) != typeof(DateTime)) || (value.GetType() != typeof(DateTime) && Nullable.GetUnderlyingType(value.GetType()) != typeof(DateTime)))
+            // checking. With only CurrentDate the reference is today, a DateTime with no property.
+            if ((timeToCompare != null && timeToCompare.PropertyType != typeof(DateTime) && Nullable.GetUnderlyingType(timeToCompare.PropertyType) != typeof(DateTime)) || (value.GetType() != typeof(DateTime) && Nullable.GetUnderlyingType(value.GetType()) != typeof(DateTime)))
             {
                 return new ValidationResult(string.Format("Las propiedades deben ser de tipo DateTime", Array.Empty<object>()));
             }
