@@ -15,6 +15,8 @@ namespace DRAROLIO.Control.Controls
 {
     public partial class InfoPanel : UserControl
     {
+        static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
+
         public InfoPanel()
         {
             InitializeComponent();
@@ -82,8 +84,8 @@ namespace DRAROLIO.Control.Controls
 
         /// <summary>
         /// Servicios mode checks today's access and registers one if there is none. Acceso mode
-        /// registers only when marcarAsistencia is true. Any exception ends the method silently,
-        /// and labels already set stay as they are.
+        /// registers only when marcarAsistencia is true. Any exception ends the method and is
+        /// logged, and labels already set stay as they are.
         /// </summary>
         public async Task QueryModeInfo(bool marcarAsistencia)
         {
@@ -167,7 +169,8 @@ namespace DRAROLIO.Control.Controls
                     }
                 }
             }
-            catch (Exception) {
+            catch (Exception ex) {
+                logger.Error(ex, ex.Message);
             }
         }
         public void ClearText() {

@@ -141,7 +141,8 @@ namespace DRAROLIO.Control.Services
                 if (App.TipoDRAROLIO == DRAROLIO.Control.Utils.Configuration.TipoQ10Control.Acceso)
                 {
                     ReportProgress(40, "Obteniendo información de mora");
-                    var latestVersionMora = codigoPersona == null ? settings.LastVersionMora : null;
+                    // Without a person version the tables are emptied below, so mora is fetched whole.
+                    var latestVersionMora = latestVersion != null ? settings.LastVersionMora : null;
                     mora = await ConsultarInformacionMora(codigoPersona, latestVersionMora, ct, ReportProgress);
                     newVersionMora = mora.DataVersion;
                     ct.ThrowIfCancellationRequested();
@@ -149,7 +150,8 @@ namespace DRAROLIO.Control.Services
                 else if (App.TipoDRAROLIO == DRAROLIO.Control.Utils.Configuration.TipoQ10Control.Servicios)
                 {
                     ReportProgress(40, "Obteniendo información de servicios institucionales");
-                    var latestVersionServicios = codigoPersona == null ? settings.LastVersionServiciosInstitucionales : null;
+                    // As for mora: the emptied services are fetched whole.
+                    var latestVersionServicios = latestVersion != null ? settings.LastVersionServiciosInstitucionales : null;
                     serviciosInstitucionales = await ConsultarInformacionServiciosInstitucionalesPersonas(codigoPersona, latestVersionServicios, ct);
                     newVersionServiciosInstitucionales = serviciosInstitucionales.DataVersion;
                     ct.ThrowIfCancellationRequested();
@@ -369,8 +371,10 @@ namespace DRAROLIO.Control.Services
                         }
                     }, default(CancellationToken));
                 }
-                catch (Exception)
-                { }
+                catch (Exception ex)
+                {
+                    logger.Error(ex, ex.Message);
+                }
             }
             finally
             {
@@ -451,8 +455,10 @@ namespace DRAROLIO.Control.Services
                         }
                     }, default(CancellationToken));
                 }
-                catch (Exception)
-                { }
+                catch (Exception ex)
+                {
+                    logger.Error(ex, ex.Message);
+                }
             }
             finally
             {
@@ -789,6 +795,9 @@ namespace DRAROLIO.Control.Services
         public static void ActualizarFotos(List<Persona> personas, DateTime? lastFullUpdate, CancellationToken ct, Guid idSync, int skip)
         {
             int i = skip;
+            // Ended downloads, counted apart from the claimed positions, so the row reaches the
+            // total only once every download has ended.
+            int terminadas = skip;
             var totalRegistros = personas.Count();
             // Each worker runs on a thread-pool thread. The degree of parallelism is twice the
             // processor count, so an 8-core machine runs up to 16 downloads at once.
@@ -807,11 +816,12 @@ namespace DRAROLIO.Control.Services
                 catch (Exception)
                 {
                 }
-                // The store is rewritten only when the claimed index ends in 00 to 04 (for example
-                // 100 to 104 or 200 to 204) or when the shared counter has reached the total.
-                // Because workers finish out of order, the guard below keeps CantidadActual from
-                // moving backwards.
-                if (indice % 100 < 5 || i == totalRegistros)
+                var terminada = Interlocked.Increment(ref terminadas);
+                // The store is rewritten only when the count of ended downloads ends in 00 to 04
+                // (for example 100 to 104 or 200 to 204) or has reached the total. Because workers
+                // take the lock out of order, the guard below keeps CantidadActual from moving
+                // backwards.
+                if (terminada % 100 < 5 || terminada == totalRegistros)
                 {
                     lock (_lock)
                     {
@@ -819,9 +829,9 @@ namespace DRAROLIO.Control.Services
                         // workers. `.Result` and `.Wait()` block the worker thread until the row is
                         // read and written.
                         var progress = App.db.Table<PhotosProgressSync>().Where(m => m.id == idSync).FirstOrDefaultAsync().Result;
-                        if (progress.CantidadActual < indice)
+                        if (progress.CantidadActual < terminada)
                         {
-                            progress.CantidadActual = indice;
+                            progress.CantidadActual = terminada;
                             if (progress.CantidadActual == progress.TotalFotos)
                             {
                                 progress.Completado = true;
