@@ -100,8 +100,9 @@ namespace DRAROLIO.Core.IO
             var f = renameIfExists ? GetSafeFileName(destinationPath) : destinationPath;
             // File.Move throws if the destination already exists, so without renameIfExists the
             // destination must be free. A missing destination folder is created, as in SaveFile.
-            Directory.CreateDirectory(Path.GetDirectoryName(ResolvePath(f)));
-            File.Move(ResolvePath(filePath), ResolvePath(f));
+            var destination = ResolvePath(f);
+            Directory.CreateDirectory(Path.GetDirectoryName(destination));
+            File.Move(ResolvePath(filePath), destination);
             return f;
         }
 
@@ -115,8 +116,9 @@ namespace DRAROLIO.Core.IO
         {
             var filename = Path.GetFileName(filePath);
             var f = renameIfExists ? GetSafeFileName(destinationPath) : destinationPath;
-            Directory.CreateDirectory(Path.GetDirectoryName(ResolvePath(f)));
-            File.Copy(ResolvePath(filePath), ResolvePath(f));
+            var destination = ResolvePath(f);
+            Directory.CreateDirectory(Path.GetDirectoryName(destination));
+            File.Copy(ResolvePath(filePath), destination);
             return f;
         }
 

@@ -122,7 +122,7 @@ namespace DRAROLIO.Core.IO
 
                 // A signed URL is used when a download is forced or the object is not readable by
                 // all users; otherwise the plain public URL is enough.
-                if (attachment || !acl.AccessControlList.Grants.Any(g => g.Grantee.URI == "http://acs.amazonaws.com/groups/global/AllUsers" && (g.Permission == S3Permission.FULL_CONTROL || g.Permission == S3Permission.READ)))
+                if (attachment || !acl.AccessControlList.Grants.Any(ReadableByAllUsers))
                 {
                     var request = new GetPreSignedUrlRequest
                     {
@@ -333,7 +333,7 @@ namespace DRAROLIO.Core.IO
                     });
                     // A file is copied as public only if all users may read it, as GetUrl decides.
                     // When there is no ACL data, it stays private.
-                    Copy(path, $"{destinationPath}/{fso.Name}", acl?.AccessControlList?.Grants?.Any(g => g.Grantee.URI == "http://acs.amazonaws.com/groups/global/AllUsers" && (g.Permission == S3Permission.FULL_CONTROL || g.Permission == S3Permission.READ)) ?? false, false, ignoreNameSafe: true);
+                    Copy(path, $"{destinationPath}/{fso.Name}", acl?.AccessControlList?.Grants?.Any(ReadableByAllUsers) ?? false, false, ignoreNameSafe: true);
                 }
             }
         }
@@ -362,6 +362,14 @@ namespace DRAROLIO.Core.IO
         }
 
         #region Private Members
+
+        /// <summary>
+        /// A grant that lets all users read the object, which is what makes it public.
+        /// </summary>
+        private static bool ReadableByAllUsers(S3Grant g)
+        {
+            return g.Grantee.URI == "http://acs.amazonaws.com/groups/global/AllUsers" && (g.Permission == S3Permission.FULL_CONTROL || g.Permission == S3Permission.READ);
+        }
 
         public string GetSafeFileName(string filePath, bool unique, bool ignoreNameSafe = false)
         {
